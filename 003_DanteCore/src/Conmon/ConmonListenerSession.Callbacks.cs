@@ -47,7 +47,7 @@ public sealed partial class ConmonListenerSession
     /// StartAsync calls this while holding _syncRoot. The delegates live in fields held by
     /// GCHandles, so they are not collected while native code keeps their function pointers.
     /// </summary>
-    private void RegisterCallbacks()
+    private unsafe void RegisterCallbacks()
     {
         if (_callbacksRegistered || _clientHandle == nint.Zero)
         {

@@ -5,7 +5,7 @@ namespace BrileRa.Device.Models;
 /// a token-protected navigation command with no readable response body, so
 /// success is HTTP 200 and failure is an exception.
 /// </summary>
-public sealed class NdiSourceResult
+public sealed partial class NdiSourceResult
 {
     /// <summary><c>true</c> when the device returned HTTP 200.</summary>
     public bool IsSuccess { get; init; } = true;

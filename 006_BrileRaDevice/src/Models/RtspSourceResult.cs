@@ -4,7 +4,7 @@ namespace BrileRa.Device.Models;
 /// Result of <see cref="IOipDeviceClient.SetSourceAsync"/> for RTSP input —
 /// same ACK semantics as NDI: HTTP 200 is success, exceptions are failure.
 /// </summary>
-public sealed class RtspSourceResult
+public sealed partial class RtspSourceResult
 {
     /// <summary><c>true</c> when the device returned HTTP 200.</summary>
     public bool IsSuccess { get; init; } = true;

@@ -4,7 +4,7 @@ namespace BrileRa.Device.Models;
 /// Result of an RTSP Source 1 configuration write. Same HTTP-status-only contract as
 /// ImportResult / DanteModeResult — device-side state persistence is NOT verified on apply.cgi.
 /// </summary>
-public class RtspSourceResult
+public partial class RtspSourceResult
 {
     /// <summary>
     /// Returned only after rtsp.cgi and then apply.cgi succeeded, counting the tolerated
@@ -17,7 +17,7 @@ public class RtspSourceResult
 /// <summary>
 /// Result of an NDI Source 1 configuration write. Same pattern as RtspSourceResult.
 /// </summary>
-public class NdiSourceResult
+public partial class NdiSourceResult
 {
     /// <summary>
     /// Same rule, for ndi.cgi followed by apply.cgi.

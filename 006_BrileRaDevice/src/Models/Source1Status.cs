@@ -1,86 +1,116 @@
 namespace BrileRa.Device.Models;
 
 /// <summary>
-/// Result of a GET to the device's SOURCE1 status endpoint (which carries
-/// <c>input_settings_info</c> in the shared firmware).  Gate-usability
-/// fields -- <see cref="DantePresent"/>, <see cref="NdiGroups"/>,
-/// <see cref="StreamConnected"/> -- come straight off the wire.
+/// The kind of input feeding Source 1 on the device.
 /// </summary>
-public sealed record Source1Status
+public enum Source1Kind
 {
-    /// <summary>Active input source kind.</summary>
-    public Source1Kind ActiveSource { get; init; }
+    /// <summary>No input currently assigned.</summary>
+    None,
 
-    /// <summary>NDI source name as configured on the device.</summary>
-    public string NdiDevName { get; init; } = string.Empty;
+    /// <summary>Dante audio.</summary>
+    Dante,
 
-    /// <summary>NDI channel (e.g. "Program") as configured on the device.</summary>
-    public string NdiChName { get; init; } = string.Empty;
+    /// <summary>RTSP stream.</summary>
+    Rtsp,
 
-    /// <summary>NDI groups list as typed; empty when none are configured.</summary>
-    public string NdiGroups { get; init; } = string.Empty;
+    /// <summary>NDI source.</summary>
+    Ndi
+}
 
-    /// <summary>NDI Discovery Server enable flag.</summary>
-    public bool NdiDsEnabled { get; init; }
+/// <summary>
+/// Source 1 status as reported by <c>/cgi/inquiry.cgi</c>.
+///
+/// Values come from the device's top-level globals (e.g. <c>DanteOnOff</c>, <c>NdiOnOff</c>).
+///
+/// <para>
+/// Limitation: <c>ActiveSource</c> is derived from the mutex toggles that are visible in the response
+/// (<c>DanteOnOff</c>/<c>RtspOnOff</c>/<c>NdiOnOff</c>), which won't surface an incoming RTSP or
+/// NDI stream that the device hasn't actually been told to use.
+/// </para>
+/// </summary>
+public class Source1Status
+{
+    /// <summary>
+    /// Derived: the input that's currently toggled <c>on</c> in the device state. Returns
+    /// <see cref="Source1Kind.None"/> when no input toggle is set.
+    /// </summary>
+    public Source1Kind ActiveSource { get; set; }
 
-    /// <summary>NDI DS ip4:port as typed; empty when DS disabled or unset.</summary>
-    public string NdiDsIp { get; init; } = string.Empty;
+    // ── NDI ─────────────────────────────────────────────────────────────
 
-    /// <summary>NDI stream late flag (as typed; "0"/"1").</summary>
-    public string NdiLate { get; init; } = string.Empty;
+    public string? NdiDevName { get; set; }
+    /// <summary>
+    /// The parser fills string fields with "" when a global is missing. Null appears only on
+    /// instances not built by it.
+    /// </summary>
+    public string? NdiChName { get; set; }
 
-    /// <summary>RTSP URL as configured on the device.</summary>
-    public string RtspAddr { get; init; } = string.Empty;
-
-    /// <summary>RTSP port (device returns as number; 0 ambiguous).</summary>
-    public int RtspPort { get; init; }
-
-    /// <summary>RTSP session type (e.g. "hevc").</summary>
-    public string RtspSession { get; init; } = string.Empty;
-
-    /// <summary>RTSP auth enabled flag.</summary>
-    public bool RtspAuthEnabled { get; init; }
-
-    /// <summary>RTSP username.</summary>
-    public string RtspUname { get; init; } = string.Empty;
-
-    /// <summary>RTSP password.</summary>
-    public string RtspPword { get; init; } = string.Empty;
-
-    /// <summary>RTSP transport protocol ("auto"/"tcp"/etc. as typed).</summary>
-    public string RtspProto { get; init; } = string.Empty;
-
-    /// <summary>RTSP late flag (as typed; "0"/"1").</summary>
-    public string RtspLate { get; init; } = string.Empty;
+    /// <summary>Response-side name is <c>NdiGroups</c>; captured config POST names this <c>NdiGrpName</c>.</summary>
+    public string? NdiGroups { get; set; }
 
     /// <summary>
-    /// True when the device's <c>stream_info</c> response node is present.
+    /// True only when NdiDsOnOff is "on", in any letter case.
     /// </summary>
-    public bool StreamInfoPresent { get; init; }
+    public bool NdiDsEnabled { get; set; }
+    public string? NdiDsIp { get; set; }
+    public string? NdiLate { get; set; }
 
-    /// <summary>Active stream connection state from <c>stream_info.connected</c>; false when the node is absent.</summary>
-    public bool StreamConnected { get; init; }
+    // ── RTSP ────────────────────────────────────────────────────────────
 
-    /// <summary>Stream type from <c>stream_info.stream_type</c>; empty when the node is absent.</summary>
-    public string StreamType { get; init; } = string.Empty;
+    public string? RtspAddr { get; set; }
+    /// <summary>
+    /// Zero when the port was missing or not an integer.
+    /// </summary>
+    public int RtspPort { get; set; }
+    public string? RtspSession { get; set; }
+    /// <summary>
+    /// Same rule as NdiDsEnabled, read from RtspAuthOnOff.
+    /// </summary>
+    public bool RtspAuthEnabled { get; set; }
+    public string? RtspUname { get; set; }
+    /// <summary>
+    /// Holds the value exactly as the device reported it. The same text also appears in
+    /// RawResponseBody.
+    /// </summary>
+    public string? RtspPword { get; set; }
 
-    /// <summary>Source server address from <c>stream_info.src_server_ip</c>; empty when absent.</summary>
-    public string SrcServerIp { get; init; } = string.Empty;
+    /// <summary>Response-side name is <c>RtspProto</c> (NOT <c>RtspProtocol</c>).</summary>
+    public string? RtspProto { get; set; }
 
-    /// <summary>Video resolution from <c>stream_info.resolution</c>; empty when absent.</summary>
-    public string StreamResolution { get; init; } = string.Empty;
+    public string? RtspLate { get; set; }
+
+    // ── VDO_Stream_Info (only populated for mpeg2ts/webrtc inputs) ──────
 
     /// <summary>
-    /// Stream format from <c>stream_info.stream_format</c> (e.g.
-    /// "rtsp_hevc"); empty when the node is absent.
+    /// True when the device emitted the VDO_Stream_Info section at all — distinguishes
+    /// <c>StreamConnected</c>/<c>StreamType</c> being absent from being genuinely
+    /// <c>false</c>/<c>""</c>.
     /// </summary>
-    public string StreamFormat { get; init; } = string.Empty;
+    public bool StreamInfoPresent { get; set; }
 
     /// <summary>
-    /// True when the device reports an active DANTE mode.
+    /// True only for the exact value "1". A missing value also gives false, which StreamInfoPresent
+    /// tells apart.
     /// </summary>
-    public bool DantePresent { get; init; }
+    public bool StreamConnected { get; set; }
+    public string? StreamType { get; set; }
+    /// <summary>
+    /// Address of the sending side, not of this device.
+    /// </summary>
+    public string? SrcServerIp { get; set; }
+    public string? StreamResolution { get; set; }
+    public string? StreamFormat { get; set; }
 
-    /// <summary>The device's raw response body verbatim, kept for diagnostics.</summary>
-    public string RawResponseBody { get; init; } = string.Empty;
+    // ── Capability probes ───────────────────────────────────────────────
+
+    /// <summary>
+    /// True when the <c>DanteOnOff</c> global is present. When False, Dante Mode is not available
+    /// on this device.
+    /// </summary>
+    public bool DantePresent { get; set; }
+
+    /// <summary>Raw response body from the device, used by the unit tests as ground truth and dumped
+    /// to the log on verify failure for field triage parity with the other read result types.</summary>
+    public string? RawResponseBody { get; set; }
 }

@@ -26,9 +26,9 @@ public sealed record ConmonMonitoringMessage(
     /// </summary>
     internal static unsafe ConmonMonitoringMessage FromNative(in NativeDanteApi.DanteWrapperConmonMessageNative native)
     {
-        fixed (byte* instancePtr = &native.InstanceId.FixedElementField)
-        fixed (byte* deviceNamePtr = &native.DeviceName.FixedElementField)
-        fixed (byte* payloadPtr = &native.Payload.FixedElementField)
+        fixed (byte* instancePtr = native.InstanceId)
+        fixed (byte* deviceNamePtr = native.DeviceName)
+        fixed (byte* payloadPtr = native.Payload)
         {
             // The clamp keeps the copy to at most 1448 bytes. BodySize 2000 gives a 1448-byte
             // Payload while BodySize stays 2000; BodySize 0 gives an empty, non-null array.

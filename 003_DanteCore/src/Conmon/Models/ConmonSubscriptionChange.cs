@@ -15,8 +15,8 @@ public sealed record ConmonSubscriptionChange(
     /// </summary>
     internal static unsafe ConmonSubscriptionChange FromNative(in NativeDanteApi.DanteWrapperConmonSubscriptionChangeNative native)
     {
-        fixed (byte* deviceNamePtr = &native.DeviceName.FixedElementField)
-        fixed (byte* instancePtr = &native.InstanceId.FixedElementField)
+        fixed (byte* deviceNamePtr = native.DeviceName)
+        fixed (byte* instancePtr = native.InstanceId)
         {
             // Decoding stays inside the fixed block, where the pointers are valid. Enum casts do
             // not validate, so unknown native values pass through unnamed.
