@@ -21,12 +21,14 @@ DW_API void dante_wrapper_dapi_utils_step(int timeout_ms)
     (void)timeout_ms;
     if (!dw_initialized) return;
     dw_model_poll();
+    dw_conmon_step();
     dw_run_events();
 }
 
 DW_API void dante_wrapper_dapi_delete(void)
 {
     dw_browse_free_all();
+    dw_conmon_free_all();
     dw_routing_free_all();
     dw_devices_free_all();
     dw_model_free();

@@ -6,7 +6,12 @@
  * Network file: one "[device NAME]" section per device, then "key = value" lines; values are
  * split on '|' and trimmed; '#' starts a comment. Keys: default_name, domain, instance_id,
  * process_id, iface_index, interface (repeatable, max 2), tx, rx (repeatable); others are kept
- * as properties for later use. Routing (routing.c) reads latency_us, port and lock. See stubs/DanteWrapper/network.txt.
+ * as properties for later use. See stubs/DanteWrapper/network.txt.
+ * Routing (devices.c) reads latency_us, port and lock.
+ * ConMon (conmon.c) reads the identity keys (manufacturer_id, manufacturer_name, model_id,
+ * model_name, model_version, device_type, device_type_string, firmware_version, software_version
+ * as M.m.r.build, preferred_link_speed), a Tx peak as the 4th tx field and, above the first
+ * section, conmon_server (off: auto_connect refused), local_name and local_domain.
  */
 #include <stdio.h>
 #include <stdlib.h>
@@ -16,6 +21,7 @@
 
 int dw_initialized;
 dw_device *dw_devices;
+dw_device dw_network;
 static char *network_path;
 static char *network_text;
 static uint64_t next_poll_ms;
@@ -133,6 +139,9 @@ static void append_text(dw_device *d, const char *key, const char *value)
 static dw_device *parse(char *text)
 {
     dw_device *head = NULL, **tail = &head, *d = NULL;
+    free(dw_network.props); /* ConMon (issue 4): keys outside a [device] section */
+    dw_network.props = NULL;
+    dw_network.num_props = 0;
     for (char *line = text, *next; line; line = next) {
         if ((next = strchr(line, '\n'))) *next++ = '\0';
         for (char *h = strchr(line, '#'); h; h = strchr(h + 1, '#'))
@@ -150,9 +159,10 @@ static dw_device *parse(char *text)
             continue;
         }
         char *eq = strchr(line, '=');
-        if (!d || !eq) continue;
+        if (!eq) continue;
         *eq = '\0';
         char *key = trim(line), *value = trim(eq + 1);
+        if (!d) { add_line(&dw_network, key, value); continue; }
         append_text(d, key, value);
         add_line(d, key, value);
     }
@@ -176,6 +186,7 @@ static void notify(const dw_device *d, int change)
     /* Later concerns (ConMon, routing) add their hooks here. */
     dw_browse_device_changed(d, change);
     dw_routing_device_changed(d, change);
+    dw_conmon_device_changed(d, change);
 }
 
 /*
@@ -236,6 +247,12 @@ static uint64_t now_ms(void)
     return (uint64_t)ts.tv_sec * 1000u + (uint64_t)ts.tv_nsec / 1000000u;
 }
 
+/* ConMon (issue 4): the clock of the telemetry timer. */
+uint64_t dw_now_ms(void)
+{
+    return now_ms();
+}
+
 /* Re-reads the network file at most every 100 ms and applies a changed text. */
 void dw_model_poll(void)
 {
@@ -264,6 +281,9 @@ void dw_model_free(void)
     free(network_text);
     network_path = network_text = NULL;
     next_poll_ms = 0;
+    free(dw_network.props); /* ConMon (issue 4) */
+    dw_network.props = NULL;
+    dw_network.num_props = 0;
 }
 
 void dw_post(dw_fire_fn fire, void *target, const void *payload, size_t size)

@@ -106,6 +106,7 @@ DW_API int dante_wrapper_dr_device_batch_config_subscribe(void *device, void *re
         dw_copy(c->sub_device, sizeof c->sub_device, entries[i].tx_device);
         dw_copy(c->sub_channel, sizeof c->sub_channel, entries[i].tx_channel);
     }
+    if (result == DW_OK) dw_conmon_rx_changed(d);
     return dw_dr_respond(device, response_fn, result, out_request);
 }
 

@@ -126,6 +126,26 @@ typedef struct DanteWrapperBatchRenameEntry {
 #pragma pack(pop)
 /* ---- end of routing ---- */
 
+/* ---- ConMon (issue 4, conmon.c): clients, monitoring, queries, Tx signal telemetry ---- */
+/* Codes shared with C#: Dante.Core.Conmon.Models ConmonChannelType, ConmonClientEventFlags and
+ * ConmonQueryMessageType. */
+enum { DW_CONMON_CHANNEL_STATUS = 2, DW_CONMON_CHANNEL_MONITORING = 8 };
+enum { DW_CONMON_EVENT_REMOTE_READY_CHANGED = 0x20 };
+enum { DW_CONMON_QUERY_INTERFACE_STATUS = 0x13, DW_CONMON_QUERY_DEVICE_IDENTITY = 0x20, DW_CONMON_QUERY_IFSTATS = 0x40 };
+enum { DW_CONMON_NO_CONNECTION = 0, DW_CONMON_CONNECTING = 1, DW_CONMON_CONNECTED = 2 };
+enum { DW_CONMON_RX_NONE = 0, DW_CONMON_RX_RESOLVED = 2 };
+enum { DW_ERR_NOT_FOUND = 3, DW_ERR_REFUSED = 111 };
+/* model.c: the keys above the first section (conmon_server, local_name, local_domain), and a clock. */
+extern dw_device dw_network;
+uint64_t dw_now_ms(void);
+void dw_conmon_step(void);
+void dw_conmon_free_all(void);
+void dw_conmon_device_changed(const dw_device *d, int change);
+/* Reports a device's Rx connections (channels with a subscription) to the ConMon clients that
+ * follow its status channel; call it when a subscription of the device changes. */
+void dw_conmon_rx_changed(const dw_device *d);
+/* ---- end of ConMon ---- */
+
 #pragma pack(push, 1)
 /* Layouts of Dante.Core.Interop DanteWrapperBrowseConfig and DanteDeviceInfoNative. */
 typedef struct DanteWrapperBrowseConfig {

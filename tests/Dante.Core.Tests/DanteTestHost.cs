@@ -1,11 +1,8 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using Dante.Core;
-using Dante.Core.Browsing;
-using Dante.Core.Interop;
-using Dante.Core.Routing;
 using Dante.Core.Services;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 
 // The DanteWrapper stand-in keeps one process-wide network, so the tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -13,54 +10,40 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Dante.Core.Tests;
 
 /// <summary>
-/// The Dante.Core services registered as AddDanteCore registers them and started and stopped in
-/// the order of UseDanteCoreAsync/StopDanteCoreAsync, which cannot compile before the routing
-/// service exists (issue 5), on the DanteWrapper stand-in.
+/// A host built with AddDanteCore, started with UseDanteCoreAsync and stopped with
+/// StopDanteCoreAsync, on the DanteWrapper stand-in.
 /// </summary>
 internal sealed class DanteTestHost : IAsyncDisposable
 {
-    private readonly ServiceProvider _services;
-    private readonly DanteCoreOptions _options = new();
+    private readonly IHost _host;
+    private bool _stopped;
 
     public DanteTestHost(Action<DanteCoreOptions>? configure = null)
     {
-        configure?.Invoke(_options);
-        _services = new ServiceCollection()
-            .AddLogging()
-            .AddSingleton(_options)
-            .AddSingleton<IDanteNativeDispatcher, DanteNativeDispatcher>()
-            .AddSingleton<NativeDapiApiImpl>()
-            .AddSingleton<NativeBrowsingApiImpl>()
-            .AddSingleton<NativeRoutingApiImpl>()
-            .AddSingleton<INativeDapiApi>(sp => DispatchedNativeApiProxy<INativeDapiApi>.Create(
-                sp.GetRequiredService<NativeDapiApiImpl>(), sp.GetRequiredService<IDanteNativeDispatcher>()))
-            .AddSingleton<INativeBrowsingApi>(sp => DispatchedNativeApiProxy<INativeBrowsingApi>.Create(
-                sp.GetRequiredService<NativeBrowsingApiImpl>(), sp.GetRequiredService<IDanteNativeDispatcher>()))
-            .AddSingleton<INativeRoutingApi>(sp => DispatchedNativeApiProxy<INativeRoutingApi>.Create(
-                sp.GetRequiredService<NativeRoutingApiImpl>(), sp.GetRequiredService<IDanteNativeDispatcher>()))
-            .AddSingleton<DanteRuntime>()
-            .AddSingleton<DanteBrowseSession>()
-            .AddSingleton<DanteDeviceFactory>()
-            .AddSingleton<IDanteDiscoveryService, DanteDiscoveryService>()
-            .BuildServiceProvider();
+        var builder = Host.CreateApplicationBuilder();
+        builder.Services.AddDanteCore(configure);
+        _host = builder.Build();
     }
 
-    public IDanteDiscoveryService Discovery => _services.GetRequiredService<IDanteDiscoveryService>();
+    public IDanteDiscoveryService Discovery => Get<IDanteDiscoveryService>();
 
-    public async Task StartAsync()
+    public T Get<T>() where T : notnull => _host.Services.GetRequiredService<T>();
+
+    public Task StartAsync() => _host.UseDanteCoreAsync();
+
+    public async Task StopAsync()
     {
-        _services.GetRequiredService<DanteRuntime>().Start();
-        _services.GetRequiredService<DanteDeviceFactory>().Create(_options.MaxDeviceHandles, _options.RequestPoolLimit);
-        await Discovery.StartAsync();
+        if (!_stopped)
+        {
+            _stopped = true;
+            await _host.StopDanteCoreAsync();
+        }
     }
 
     public async ValueTask DisposeAsync()
     {
-        ((IDisposable)Discovery).Dispose();
-        await _services.GetRequiredService<DanteBrowseSession>().DisposeAsync();
-        _services.GetRequiredService<DanteDeviceFactory>().Dispose();
-        _services.GetRequiredService<DanteRuntime>().Dispose();
-        await _services.DisposeAsync();
+        await StopAsync();
+        _host.Dispose();
     }
 
     public static string Device(string name, string instanceId, string more = "") =>

@@ -14,7 +14,10 @@ public enum PresetCaptureElements
     TxChannelLabels = 1 << 1,
     TxFlows = 1 << 2,
     RxChannelNames = 1 << 3,
-    DeviceName = 1 << 4
+    DeviceName = 1 << 4,
+    Name = DeviceName,
+    TxFlowNames = TxFlows,
+    RxSubscriptions = RxChannelSubscriptions
 }
 
 public static class PresetElementSets
@@ -143,5 +146,6 @@ public enum PresetOperationStatus
     /// </summary>
     Skip = 0,
     Success = 1,
-    Failure = 2
+    Failure = 2,
+    Partial = 3
 }

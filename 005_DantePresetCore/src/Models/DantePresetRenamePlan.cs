@@ -1,5 +1,4 @@
 using DantePreset.Core.Models;
-using Dante.Contract;
 
 namespace DantePreset.Core.Models;
 
@@ -12,7 +11,8 @@ public sealed record DeviceRenameIntent(
     string CurrentName,
     string DesiredName,
     bool IsOnline = true,
-    bool CanRename = true);
+    bool CanRename = true,
+    bool UserConfirmedDisconnect = false);
 
 public sealed record DeviceNameOccupancy(
     PresetInstanceId InstanceId,

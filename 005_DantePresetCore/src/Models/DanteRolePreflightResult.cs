@@ -1,5 +1,4 @@
 using DantePreset.Core;
-using Dante.Contract;
 
 namespace DantePreset.Core.Models;
 
@@ -11,6 +10,6 @@ public sealed record DanteRolePreflightResult(
     DanteRolePreflightStatus Status,
     DantePresetMatchPriority Priority,
     IReadOnlyList<NetworkDeviceInfo> Candidates,
-    RoleAssignment? Assignment,
+    RoleAssignment? Assignment = null,
     DanteRolePreflightFailureReason FailureReason = DanteRolePreflightFailureReason.None,
     string? FailureMessage = null);

@@ -12,6 +12,6 @@ namespace DantePreset.Core.Models
         ushort DanteId,
         PresetMediaType MediaType,
         string ChannelName,
-        string SubscribedDevice,
-        string SubscribedChannel);
+        string? SubscribedDevice,
+        string? SubscribedChannel);
 }

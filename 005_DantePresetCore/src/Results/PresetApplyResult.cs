@@ -40,7 +40,7 @@ public sealed record PresetApplyResult(IReadOnlyList<DeviceApplyOutcome> Outcome
     /// </summary>
     public PresetOperationStatus Status { get; init; } = Outcomes.Count == 0
         ? default
-        : Outcomes.All(o => o.Success) ? PresetOperationStatus.Succeeded : PresetOperationStatus.Partial;
+        : Outcomes.All(o => o.Success) ? PresetOperationStatus.Success : PresetOperationStatus.Partial;
 
     /// <summary>
     /// Alias for <see cref="Status"/> (UX spec convergence: Succeeded, Preflight (cost gate pending), Partial, Failed).

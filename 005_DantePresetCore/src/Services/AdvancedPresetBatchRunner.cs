@@ -71,7 +71,7 @@ public sealed class AdvancedPresetBatchRunner
 
                 // Under Stop, the failed run is still reported and its progress is sent before the
                 // batch ends.
-                if (isFailure && settings.OnFailurePolicy == BatchFailurePolicy.Stop)
+                if (isFailure && settings.OnFailurePolicy == AdvancedPresetBatchOnFailurePolicy.StopBatch)
                     return;
 
                 // No wait comes after the last execution, and a zero interval skips the delay

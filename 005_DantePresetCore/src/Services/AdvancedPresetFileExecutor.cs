@@ -130,7 +130,7 @@ public sealed class AdvancedPresetFileExecutor
             PresetOperationStatus.Skip => AdvancedPresetBatchOutcome.Skip,
             PresetOperationStatus.Success => AdvancedPresetBatchOutcome.Success,
             _ => apply.Outcomes.Any(static o => o.Success)
-                ? AdvancedPresetBatchOutcome.PartialApply
+                ? AdvancedPresetBatchOutcome.ApplyPartialFailure
                 : AdvancedPresetBatchOutcome.ApplyFailure
         };
 

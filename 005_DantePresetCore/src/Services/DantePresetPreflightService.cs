@@ -52,8 +52,8 @@ public sealed class DantePresetPreflightService : IDantePresetPreflightService
         return new DantePresetPreflightResult(
             results,
             identityDiagnostics,
-            CandidateAssignments: success ? candidateAssignments : Array.Empty<RoleAssignment>(),
-            FailureMessage: success ? null : BuildFailureMessage(results));
+            applyAssignments: success ? candidateAssignments : Array.Empty<RoleAssignment>(),
+            failureMessage: success ? null : BuildFailureMessage(results));
     }
 
     private static async Task<(

@@ -102,20 +102,20 @@ public sealed class DantePresetXmlSerializer : IPresetXmlSerializer
         var capturedElements = DeserializeCapturedElements(element.Element(XmlNames.CaptureInfo));
 
         return new PresetDevice(
-            currentDeviceName: roleName,
-            originalDeviceName: originalName,
-            manufacturerId: manufacturerId,
-            manufacturerName: manufacturerName,
-            modelId: modelId,
-            modelName: modelName,
-            rxChannels: rxChannels,
-            instanceId: instanceId,
-            modelVersion: modelVersion,
-            deviceType: deviceType,
-            deviceTypeString: deviceTypeString,
-            txChannels: txChannels,
-            capturedElements: capturedElements,
-            txFlows: txFlows)
+            RoleName: roleName,
+            OriginalDeviceName: originalName,
+            ManufacturerId: manufacturerId,
+            ManufacturerName: manufacturerName,
+            ModelId: modelId,
+            ModelName: modelName,
+            RxChannels: rxChannels,
+            InstanceId: instanceId,
+            ModelVersion: modelVersion,
+            DeviceType: deviceType,
+            DeviceTypeString: deviceTypeString,
+            TxChannels: txChannels,
+            CapturedElements: capturedElements,
+            TxFlows: txFlows)
         {
             DesiredDeviceName = friendlyName
         };

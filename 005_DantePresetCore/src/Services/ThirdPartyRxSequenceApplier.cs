@@ -399,7 +399,7 @@ internal sealed class ThirdPartyRxSequenceApplier
             ApplyId = applyId,
             Mode = mode,
             Diagnostics = receiverStates.SelectMany(state => state.Diagnostics).ToArray(),
-            Status = outcomes.Length == 0 ? PresetOperationStatus.NoOp : outcomes.All(outcome => outcome.Success) ? PresetOperationStatus.Success : PresetOperationStatus.Failed
+            Status = outcomes.Length == 0 ? PresetOperationStatus.Skip : outcomes.All(outcome => outcome.Success) ? PresetOperationStatus.Success : PresetOperationStatus.Failure
         };
     }
     private static string ResolveSource(string sourceName, IReadOnlyDictionary<string, IReadOnlyList<ReceiverApplyState>> sourceLookup, ICollection<string> warnings)

@@ -63,3 +63,14 @@ public enum ConmonOperationKind
     Subscribe,
     SendAudinateQuery
 }
+
+/// <summary>
+/// Audinate message types of the queries sent through ConmonListenerSession.SendAudinateQuery;
+/// the native library answers each through its identity, interface-status or if-stats callback.
+/// </summary>
+public enum ConmonQueryMessageType : ushort
+{
+    InterfaceStatus = 0x13,
+    DeviceIdentity = 0x20,
+    IfStats = 0x40
+}

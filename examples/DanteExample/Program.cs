@@ -1,0 +1,54 @@
+// Usage: DANTE_WRAPPER_NETWORK=<network file, e.g. stubs/DanteWrapper/network.txt> DanteExample
+// Starts Dante.Core on the network the DanteWrapper stand-in reads, prints every device with its
+// channels and subscriptions, subscribes one Rx channel to a Tx channel of another device, prints
+// that subscription, then stops.
+using Dante.Core;
+using Dante.Core.Services;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+var builder = Host.CreateApplicationBuilder(args);
+builder.Logging.SetMinimumLevel(LogLevel.Warning);
+builder.Services.AddDanteCore();
+using var host = builder.Build();
+await host.UseDanteCoreAsync();
+
+var discovery = host.Services.GetRequiredService<IDanteDiscoveryService>();
+var catalog = host.Services.GetRequiredService<IDeviceCatalog>();
+var routing = host.Services.GetRequiredService<IDanteRoutingService>();
+// The catalog lists a device once the facade has read its channels.
+for (var waited = 0; (discovery.Devices.Count == 0 || catalog.DeviceNames.Count < discovery.Devices.Count) && waited < 200; waited++)
+{
+    await Task.Delay(50);
+}
+
+var channels = new Dictionary<string, (List<PeerChannelInfo> Rx, List<PeerChannelInfo> Tx)>();
+foreach (var name in catalog.DeviceNames)
+{
+    channels[name] = await routing.GetDeviceChannelsAsync(name);
+    Console.WriteLine(name);
+    foreach (var tx in channels[name].Tx)
+    {
+        Console.WriteLine($"  Tx {tx.MediaType} {tx.Id} {tx.Name}");
+    }
+
+    foreach (var rx in channels[name].Rx)
+    {
+        var subscription = routing.GetDeviceSubscriptions(name).First(s => s.MediaType == rx.MediaType && s.RxChannelId == rx.Id);
+        Console.WriteLine($"  Rx {rx.MediaType} {rx.Id} {rx.Name}{Describe(subscription)}");
+    }
+}
+
+var (rxDevice, rxChannel) = channels.SelectMany(d => d.Value.Rx.Select(c => (d.Key, c))).First();
+var (txDevice, txChannel) = channels.Where(d => d.Key != rxDevice)
+    .SelectMany(d => d.Value.Tx.Where(c => c.MediaType == rxChannel.MediaType).Select(c => (d.Key, c))).First();
+var result = await routing.SubscribeAsync(rxDevice, rxChannel.MediaType, rxChannel.Id, txDevice, txChannel.Name);
+var state = routing.GetDeviceSubscriptions(rxDevice).First(s => s.MediaType == rxChannel.MediaType && s.RxChannelId == rxChannel.Id);
+Console.WriteLine($"Subscribe {rxDevice} Rx {rxChannel.Name} to {txDevice} {txChannel.Name}: " +
+                  $"{(result.Success ? "done" : result.ErrorMessage)}; now{Describe(state)}");
+
+await host.StopDanteCoreAsync();
+
+static string Describe(RxChannelSubscriptionState s) =>
+    s.SubscribedDeviceName is null ? string.Empty : $" <- {s.SubscribedDeviceName}/{s.SubscribedChannelName} ({s.StatusText})";
