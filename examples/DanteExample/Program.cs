@@ -1,9 +1,11 @@
 // Usage: DANTE_WRAPPER_NETWORK=<network file, e.g. stubs/DanteWrapper/network.txt> DanteExample
 // Starts Dante.Core on the network the DanteWrapper stand-in reads, prints every device with its
 // channels and subscriptions, subscribes one Rx channel to a Tx channel of another device, prints
-// that subscription, then stops.
+// that subscription, applies back a preset file captured before it, then stops.
 using Dante.Core;
 using Dante.Core.Services;
+using DantePreset.Core.Models;
+using DantePreset.Core.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -40,6 +42,12 @@ foreach (var name in catalog.DeviceNames)
     }
 }
 
+// Capture every device into a preset file before the change below.
+var presets = new PresetService(routing, new DantePresetXmlSerializer(),
+    host.Services.GetRequiredService<IDanteDeviceRenameService>(), host.Services.GetRequiredService<ILogger<PresetService>>());
+var presetFile = Path.Combine(Path.GetTempPath(), "DanteExample-preset.xml");
+await presets.SaveToFileAsync(await presets.CaptureAsync(catalog.DeviceNames, "DanteExample", PresetElementSets.RxChannelState), presetFile);
+
 var (rxDevice, rxChannel) = channels.SelectMany(d => d.Value.Rx.Select(c => (d.Key, c))).First();
 var (txDevice, txChannel) = channels.Where(d => d.Key != rxDevice)
     .SelectMany(d => d.Value.Tx.Where(c => c.MediaType == rxChannel.MediaType).Select(c => (d.Key, c))).First();
@@ -47,6 +55,14 @@ var result = await routing.SubscribeAsync(rxDevice, rxChannel.MediaType, rxChann
 var state = routing.GetDeviceSubscriptions(rxDevice).First(s => s.MediaType == rxChannel.MediaType && s.RxChannelId == rxChannel.Id);
 Console.WriteLine($"Subscribe {rxDevice} Rx {rxChannel.Name} to {txDevice} {txChannel.Name}: " +
                   $"{(result.Success ? "done" : result.ErrorMessage)}; now{Describe(state)}");
+
+// Apply the preset file back, each role to the device of its name: this undoes that subscription.
+var preset = await presets.LoadFromFileAsync(presetFile);
+var applied = await presets.ApplyAsync(preset, new RoleAssignmentService().AutoAssign(preset.Devices,
+    catalog.DeviceNames.Select(NetworkDeviceInfo.NameOnly).ToList()), elements: PresetElementSets.RxChannelState,
+    options: new(PresetApplyMode.ThirdPartyRxSequence));
+state = routing.GetDeviceSubscriptions(rxDevice).First(s => s.MediaType == rxChannel.MediaType && s.RxChannelId == rxChannel.Id);
+Console.WriteLine($"Apply {presetFile}: {applied.Status}; now{Describe(state)}");
 
 await host.StopDanteCoreAsync();
 

@@ -36,7 +36,7 @@ public sealed record PresetApplyResult(IReadOnlyList<DeviceApplyOutcome> Outcome
     /// <summary>
     /// Summary status for the apply operation (Succeeded, Preflight (cost gate pending), Partial, Failed).
     /// Matches <see cref="PresetMoveDevicesApplyResult.Outcome"/> classification so callers use one vocabulary.
-    /// Defaults to <see cref="PresetOperationStatus.Succeeded"/> when all device outcomes succeed.
+    /// Defaults to <see cref="PresetOperationStatus.Success"/> when all device outcomes succeed.
     /// </summary>
     public PresetOperationStatus Status { get; init; } = Outcomes.Count == 0
         ? default
