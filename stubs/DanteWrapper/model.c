@@ -12,6 +12,7 @@
  * model_name, model_version, device_type, device_type_string, firmware_version, software_version
  * as M.m.r.build, preferred_link_speed), a Tx peak as the 4th tx field and, above the first
  * section, conmon_server (off: auto_connect refused), local_name and local_domain.
+ * Flows (flows.c) read audio_flows and video_flows (max Tx flows | max slots | max Rx flows).
  */
 #include <stdio.h>
 #include <stdlib.h>
@@ -83,6 +84,7 @@ static void free_device(dw_device *d)
     free(d->props);
     free(d->tx);
     free(d->rx);
+    free(d->flows); /* flows (issue 6) */
     free(d);
 }
 

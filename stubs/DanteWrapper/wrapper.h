@@ -71,6 +71,8 @@ typedef struct dw_device {
     int num_tx, num_rx;
     dw_interface ifaces[DW_MAX_IFACES];
     int num_ifaces;
+    struct dw_flow *flows; /* flows (issue 6): the multicast Tx flows created on the device */
+    int num_flows;
     struct dw_device *next;
 } dw_device;
 
@@ -145,6 +147,24 @@ void dw_conmon_device_changed(const dw_device *d, int change);
  * follow its status channel; call it when a subscription of the device changes. */
 void dw_conmon_rx_changed(const dw_device *d);
 /* ---- end of ConMon ---- */
+
+/* ---- Flows (issue 6, flows.c): Tx flows made through a config, implied unicast flows, capacity ---- */
+#define DW_MAX_SLOTS 64
+enum { DW_ERR_NO_SPACE = 28 };
+/* A Tx flow: stored for a multicast flow (manual), built on demand for a unicast one; a handle
+ * given out is a copy that names its transmitter and is freed by dr_tx_flow_release. */
+typedef struct dw_flow {
+    uint16_t id;
+    uint32_t media;
+    char name[DW_NAME_LEN];
+    int manual;
+    uint16_t num_slots;
+    uint16_t slots[DW_MAX_SLOTS]; /* Tx channel id per slot, 0 = empty */
+    uint32_t addresses[DW_MAX_IFACES]; /* network byte order */
+    int num_addresses;
+    dw_device *device;
+} dw_flow;
+/* ---- end of flows ---- */
 
 #pragma pack(push, 1)
 /* Layouts of Dante.Core.Interop DanteWrapperBrowseConfig and DanteDeviceInfoNative. */

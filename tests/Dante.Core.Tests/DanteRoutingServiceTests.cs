@@ -153,11 +153,11 @@ public class DanteRoutingServiceTests
     }
 
     /// <summary>
-    /// Starts a host on Stage and Console and waits until routing has read both.
+    /// Starts a host on Stage and Console (by default those above) and waits until routing has read both.
     /// </summary>
-    internal static async Task<DanteTestHost> StartAsync()
+    internal static async Task<DanteTestHost> StartAsync(string? network = null)
     {
-        DanteTestHost.UseNetwork(Stage + Console);
+        DanteTestHost.UseNetwork(network ?? Stage + Console);
         var host = new DanteTestHost();
         await host.StartAsync();
         var routing = host.Get<IDanteRoutingService>();

@@ -143,7 +143,7 @@ public sealed partial class DanteRoutingService
     }
 
     /// <summary>
-    /// Reads the device's channels and subscriptions and stores them, raising the change events
+    /// Reads the device's channels, subscriptions and flows and stores them, raising the change events
     /// where they differ from the stored ones (the first read stores them quietly). Returns null
     /// when the device is no longer monitored or not active.
     /// </summary>
@@ -151,6 +151,7 @@ public sealed partial class DanteRoutingService
     {
         DeviceChannelsChangedEventArgs? channelsChanged = null;
         DeviceSubscriptionChangedEventArgs? subscriptionsChanged = null;
+        Action? flowsChanged;
         ChannelRead read;
         bool unconfirmed;
         lock (_refreshGate)
@@ -167,6 +168,7 @@ public sealed partial class DanteRoutingService
             }
 
             read = ReadChannels(device);
+            flowsChanged = UpdateFlows(monitored);
             unconfirmed = _noDataDebouncer.Apply(device.Name, read.Subscriptions);
             var snapshot = DeviceSubscriptionSnapshot.Create(device.Name, read.Subscriptions, source);
             var channelSignature = GetChannelSignature(read);
@@ -203,6 +205,8 @@ public sealed partial class DanteRoutingService
         {
             SubscriptionChanged?.Invoke(this, subscriptionsChanged);
         }
+
+        flowsChanged?.Invoke();
 
         // A channel that still reads no data is read again once its streak can be confirmed.
         if (unconfirmed)

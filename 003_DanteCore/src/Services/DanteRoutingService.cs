@@ -233,12 +233,6 @@ public sealed partial class DanteRoutingService : IDanteRoutingService, IDisposa
         CancellationToken cancellationToken)
         where T : struct
     {
-        var device = TryGetDevice(deviceName);
-        if (device is null)
-        {
-            return RoutingOperationResult.Fail($"Device {deviceName} is not monitored.");
-        }
-
         var size = Marshal.SizeOf<T>();
         var buffer = Marshal.AllocHGlobal(size * Math.Max(entries.Length, 1));
         try
@@ -248,11 +242,38 @@ public sealed partial class DanteRoutingService : IDanteRoutingService, IDisposa
                 Marshal.StructureToPtr(entries[i], buffer + i * size, false);
             }
 
-            var result = await device.RequestAsync(
+            return await SendAsync(
+                deviceName,
+                request,
                 (nint handle, nint responseFn, out nint requestId) =>
                     call(handle, responseFn, (ushort)entries.Length, buffer, out requestId),
-                ResponseTimeout,
                 cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(buffer);
+        }
+    }
+
+    /// <summary>
+    /// Sends one native request and refreshes the device once it is accepted. Returns the
+    /// failure, or null on success.
+    /// </summary>
+    private async Task<RoutingOperationResult?> SendAsync(
+        string deviceName,
+        string request,
+        DanteRoutingDevice.RequestStarter start,
+        CancellationToken cancellationToken)
+    {
+        var device = TryGetDevice(deviceName);
+        if (device is null)
+        {
+            return RoutingOperationResult.Fail($"Device {deviceName} is not monitored.");
+        }
+
+        try
+        {
+            var result = await device.RequestAsync(start, ResponseTimeout, cancellationToken).ConfigureAwait(false);
             if (result != 0)
             {
                 return RoutingOperationResult.Fail($"{deviceName} refused the {request} (error {result}).", result);
@@ -261,10 +282,6 @@ public sealed partial class DanteRoutingService : IDanteRoutingService, IDisposa
         catch (TimeoutException)
         {
             return RoutingOperationResult.Fail($"{deviceName} did not answer the {request} in time.");
-        }
-        finally
-        {
-            Marshal.FreeHGlobal(buffer);
         }
 
         Refresh(device, SubscriptionHydrationSource.Routing);
@@ -276,7 +293,7 @@ public sealed partial class DanteRoutingService : IDanteRoutingService, IDisposa
     private static string? NullIfEmpty(string value) => value.Length == 0 ? null : value;
 
     /// <summary>
-    /// One monitored device and what was last read from it; the two values are null until the
+    /// One monitored device and what was last read from it; the values are null until the
     /// first read and are written under the refresh gate.
     /// </summary>
     private sealed class MonitoredDevice(DanteRoutingDevice device)
@@ -284,5 +301,6 @@ public sealed partial class DanteRoutingService : IDanteRoutingService, IDisposa
         public DanteRoutingDevice Device { get; } = device;
         public string? ChannelSignature { get; set; }
         public DeviceSubscriptionSnapshot? Subscriptions { get; set; }
+        public (string TxFlows, string Info)? FlowSignatures { get; set; }
     }
 }
