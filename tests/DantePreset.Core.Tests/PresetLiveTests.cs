@@ -161,10 +161,15 @@ public sealed class PresetLiveTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task ApplyFullSequence_RenamesThenSetsTxLabelsAndRx_RoutingMatchesThePresetAfterwards()
+    public async Task ApplyFullSequence_RenamesThenSetsTxLabelsTxFlowsAndRx_RoutingMatchesThePresetAfterwards()
     {
+        const PresetCaptureElements elements = Named | PresetCaptureElements.TxFlows;
         var presets = Presets();
-        var captured = await presets.CaptureAsync(["Stage", "Console", "Camera", "Screen"], "Show", Named);
+        await Routing.CreateMulticastTxFlowAsync("Stage", MediaType.Audio, "Show", [2, 1]);
+        var captured = await presets.CaptureAsync(["Stage", "Console", "Camera", "Screen"], "Show", elements);
+        var flowId = (await Routing.GetDeviceTxFlowsAsync("Stage")).Flows.Single().Id;
+        await Routing.DeleteMulticastTxFlowsAsync("Stage", MediaType.Audio, [flowId]);
+        await Routing.CreateMulticastTxFlowAsync("Stage", MediaType.Audio, "Other", [1]);
         await Routing.BatchRenameTxChannelsAsync("Stage", [new(1, MediaType.Audio, "Spare")]);
         await Routing.BatchSubscribeAsync("Console", [new(1, MediaType.Audio, "", ""), new(2, MediaType.Audio, "Stage", "Mic 2")]);
         // Camera and Screen swap names, through a temporary name.
@@ -173,7 +178,7 @@ public sealed class PresetLiveTests : IAsyncLifetime
         var progress = new Reports();
 
         var result = await presets.ApplyAsync(preset, new RoleAssignmentService().AutoAssign(preset.Devices, Pool()),
-            progress, default, Named, new(PresetApplyMode.ThirdPartyFullSequence));
+            progress, default, elements, new(PresetApplyMode.ThirdPartyFullSequence));
 
         Assert.Equal(PresetOperationStatus.Success, result.Status);
         Assert.Equal([("Stage-2", false), ("Console", false), ("Screen", false), ("Camera", false)],
@@ -181,6 +186,9 @@ public sealed class PresetLiveTests : IAsyncLifetime
         Assert.Equal([1, 0, 2, 1], result.Outcomes.Select(o => o.ElementOutcomes.Single(e => e.Phase == PresetApplyPhase.DeviceName).EntryCount));
         Assert.Equal("001DC1FFFE000003", _host.Discovery.Devices.Single(d => d.Name == "Screen").InstanceDeviceId);
         Assert.Equal(["Mic 1", "Mic 2"], (await Routing.GetDeviceChannelsAsync("Stage-2")).txChannels.Select(c => c.Name));
+        var flow = (await Routing.GetDeviceTxFlowsAsync("Stage-2")).Flows.Single();
+        Assert.Equal(flowId, flow.Id);
+        Assert.Equal([2, 1], flow.Channels.OrderBy(c => c.SlotIndex).Select(c => c.ChannelId));
         Assert.Equal([("Stage-2", "Mic 1"), (null, null)], Subscriptions("Console"));
         Assert.Contains(result.Diagnostics, d => d.Phase == PresetApplyPhase.DeviceName && d.ObservedDeviceName == "Stage-2");
         Assert.Equal(PresetApplyPhase.DeviceName, progress[0].Phase);

@@ -82,9 +82,9 @@ public partial class DeviceViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(WindowTitle));
         if (!string.IsNullOrWhiteSpace(value))
         {
-            TransmitChannels.LoadAsync(value);
-            MulticastFlows.LoadAsync(value);
-            FlowInformation.SetDeviceAsync(value);
+            _ = TransmitChannels.LoadAsync(value);
+            _ = MulticastFlows.LoadAsync(value);
+            _ = FlowInformation.SetDeviceAsync(value);
         }
     }
 
