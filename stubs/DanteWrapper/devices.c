@@ -77,7 +77,7 @@ DW_API void dante_wrapper_dr_devices_set_media_aware(void *devices)
 }
 
 /*
- * Routing devices (dr_device_*, issue 5; rename and lock, issue 7). A handle is opened by name and
+ * Routing devices (dr_device_*, with rename and lock). A handle is opened by name and
  * is active while a device of that name is in the network. Requests answer through their response
  * callback on the next step; a change anywhere notifies every open handle through its changed
  * callback, since it can resolve or unresolve subscriptions on other devices.

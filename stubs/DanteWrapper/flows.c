@@ -1,5 +1,5 @@
 /*
- * Stand-in for the native DanteWrapper library: media devices and Tx/Rx flows (issue 6).
+ * Stand-in for the native DanteWrapper library: media devices and Tx/Rx flows.
  * A media device is a routing device seen for one media type; its capacity comes from the
  * network file ("audio_flows" / "video_flows" = max Tx flows | max slots | max Rx flows). A
  * multicast Tx flow is made through a config (new, add channels, name, commit or discard) and

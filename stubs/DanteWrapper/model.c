@@ -84,7 +84,7 @@ static void free_device(dw_device *d)
     free(d->props);
     free(d->tx);
     free(d->rx);
-    free(d->flows); /* flows (issue 6) */
+    free(d->flows); /* flows */
     free(d);
 }
 
@@ -109,7 +109,7 @@ static void add_line(dw_device *d, const char *key, char *value)
         c->media = strcmp(p.fields[1], "video") == 0 ? DW_MEDIA_VIDEO : DW_MEDIA_AUDIO;
         dw_copy(c->name, sizeof c->name, p.fields[2]);
         for (int i = 3; i < p.num_fields; i++) dw_copy(c->extra[c->num_extra++], DW_NAME_LEN, p.fields[i]);
-        /* routing (issue 5): "rx = id | media | name | TxDevice | TxChannel" is the initial subscription */
+        /* routing: "rx = id | media | name | TxDevice | TxChannel" is the initial subscription */
         dw_copy(c->default_name, sizeof c->default_name, c->name);
         if (!is_tx && c->num_extra >= 2) {
             dw_copy(c->sub_device, sizeof c->sub_device, c->extra[0]);
@@ -141,7 +141,7 @@ static void append_text(dw_device *d, const char *key, const char *value)
 static dw_device *parse(char *text)
 {
     dw_device *head = NULL, **tail = &head, *d = NULL;
-    free(dw_network.props); /* ConMon (issue 4): keys outside a [device] section */
+    free(dw_network.props); /* ConMon: keys outside a [device] section */
     dw_network.props = NULL;
     dw_network.num_props = 0;
     for (char *line = text, *next; line; line = next) {
@@ -249,7 +249,7 @@ static uint64_t now_ms(void)
     return (uint64_t)ts.tv_sec * 1000u + (uint64_t)ts.tv_nsec / 1000000u;
 }
 
-/* ConMon (issue 4): the clock of the telemetry timer. */
+/* ConMon: the clock of the telemetry timer. */
 uint64_t dw_now_ms(void)
 {
     return now_ms();
@@ -283,7 +283,7 @@ void dw_model_free(void)
     free(network_text);
     network_path = network_text = NULL;
     next_poll_ms = 0;
-    free(dw_network.props); /* ConMon (issue 4) */
+    free(dw_network.props); /* ConMon */
     dw_network.props = NULL;
     dw_network.num_props = 0;
 }

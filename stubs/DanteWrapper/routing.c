@@ -1,6 +1,6 @@
 /*
  * Stand-in for the native DanteWrapper library: the Tx and Rx channels of a routing device and
- * the batch requests that subscribe Rx channels and rename channels (issue 5). A subscription is
+ * the batch requests that subscribe Rx channels and rename channels. A subscription is
  * stored as asked; its status text says whether the Tx device and channel (by current name and
  * media type) are in the network. A batch with one bad entry changes nothing and answers an error.
  */

@@ -49,7 +49,7 @@ typedef struct dw_channel {
     char name[DW_NAME_LEN];
     char extra[DW_MAX_FIELDS - 3][DW_NAME_LEN];
     int num_extra;
-    /* routing (issue 5): the name from the file, the Rx subscription as set, its status text */
+    /* routing: the name from the file, the Rx subscription as set, its status text */
     char default_name[DW_NAME_LEN];
     char sub_device[DW_NAME_LEN], sub_channel[DW_NAME_LEN];
     char status[DW_VALUE_LEN];
@@ -71,7 +71,7 @@ typedef struct dw_device {
     int num_tx, num_rx;
     dw_interface ifaces[DW_MAX_IFACES];
     int num_ifaces;
-    struct dw_flow *flows; /* flows (issue 6): the multicast Tx flows created on the device */
+    struct dw_flow *flows; /* flows: the multicast Tx flows created on the device */
     int num_flows;
     struct dw_device *next;
 } dw_device;
@@ -96,7 +96,7 @@ void dw_browse_device_changed(const dw_device *d, int change);
 void dw_browse_free_all(void);
 void dw_devices_free_all(void);
 
-/* ---- Routing (issue 5, routing.c): dr_device handles, channels, batches, device rename ---- */
+/* ---- Routing (routing.c): dr_device handles, channels, batches, device rename ---- */
 /* dr_device states: DW_DR_ACTIVE is Dante.Core.Routing.DanteRoutingDevice.ActiveState. */
 enum { DW_DR_RESOLVING = 1, DW_DR_ACTIVE = 2 };
 /* Status flag bits: Dante.Core.Services.DeviceStatusFlags. */
@@ -128,7 +128,7 @@ typedef struct DanteWrapperBatchRenameEntry {
 #pragma pack(pop)
 /* ---- end of routing ---- */
 
-/* ---- ConMon (issue 4, conmon.c): clients, monitoring, queries, Tx signal telemetry ---- */
+/* ---- ConMon (conmon.c): clients, monitoring, queries, Tx signal telemetry ---- */
 /* Codes shared with C#: Dante.Core.Conmon.Models ConmonChannelType, ConmonClientEventFlags and
  * ConmonQueryMessageType. */
 enum { DW_CONMON_CHANNEL_STATUS = 2, DW_CONMON_CHANNEL_MONITORING = 8 };
@@ -148,7 +148,7 @@ void dw_conmon_device_changed(const dw_device *d, int change);
 void dw_conmon_rx_changed(const dw_device *d);
 /* ---- end of ConMon ---- */
 
-/* ---- Flows (issue 6, flows.c): Tx flows made through a config, implied unicast flows, capacity ---- */
+/* ---- Flows (flows.c): Tx flows made through a config, implied unicast flows, capacity ---- */
 #define DW_MAX_SLOTS 64
 enum { DW_ERR_NO_SPACE = 28 };
 /* A Tx flow: stored for a multicast flow (manual), built on demand for a unicast one; a handle
