@@ -88,9 +88,12 @@ internal static class Program
         toolbar.Children.Add(interfaces);
         var links = services.GetRequiredService<INetworkLinkStatusService>();
         var linkText = new TextBlock { Margin = new Thickness(4), VerticalAlignment = VerticalAlignment.Center };
-        links.StatusChanged += (_, _) => linkText.Dispatcher.BeginInvoke(() => linkText.Text =
-            $"Primary {links.PrimaryStatus}" + (links.IsSecondaryConfigured ? $", secondary {links.SecondaryStatus}" : string.Empty));
+        void ShowLinks() => linkText.Text =
+            $"Primary {links.PrimaryStatus}" + (links.IsSecondaryConfigured ? $", secondary {links.SecondaryStatus}" : string.Empty);
+        links.StatusChanged += (_, _) => linkText.Dispatcher.BeginInvoke(ShowLinks);
         links.Start();
+        // The service raises no change when its first check finds the status it starts from.
+        ShowLinks();
         toolbar.Children.Add(linkText);
         toolbar.Children.Add(new AdvancedFilterView(filter));
         var tabs = new TabControl();

@@ -7,7 +7,8 @@
  * split on '|' and trimmed; '#' starts a comment. Keys: default_name, domain, instance_id,
  * process_id, iface_index, interface (repeatable, max 2), tx, rx (repeatable); others are kept
  * as properties for later use. See stubs/DanteWrapper/network.txt.
- * Routing (devices.c) reads latency_us, port and lock.
+ * Routing (devices.c, routing.c) reads latency_us, port, lock and a Tx ext status as the 5th tx
+ * field.
  * ConMon (conmon.c) reads the identity keys (manufacturer_id, manufacturer_name, model_id,
  * model_name, model_version, device_type, device_type_string, firmware_version, software_version
  * as M.m.r.build, preferred_link_speed), a Tx peak as the 4th tx field and, above the first

@@ -5,6 +5,7 @@
  * media type) are in the network. A batch with one bad entry changes nothing and answers an error.
  */
 #include <stdio.h>
+#include <stdlib.h>
 #include <string.h>
 #include "wrapper.h"
 
@@ -54,6 +55,12 @@ DW_API dw_channel *dante_wrapper_dr_device_rx_channel_at_index(void *device, uin
     DW_API const char *dante_wrapper_dr_##kind##_channel_get_default_name(const dw_channel *c) { return c ? c->default_name : NULL; }
 DW_CHANNEL_GETTERS(tx)
 DW_CHANNEL_GETTERS(rx)
+
+/* The 5th field of a "tx" line, after the peak: the channel's ext status code (0 when absent). */
+DW_API uint16_t dante_wrapper_dr_tx_channel_get_ext_status(const dw_channel *c)
+{
+    return c && c->num_extra >= 2 ? (uint16_t)strtoul(c->extra[1], NULL, 0) : 0;
+}
 
 DW_API const char *dante_wrapper_dr_rx_channel_get_subscription_device(const dw_channel *c)
 {

@@ -33,5 +33,8 @@ public class DanteDeviceRenameServiceTests
             renamed.SameIdentityRediscovered, renamed.OldNameRetired, renamed.NewRoutingDeviceActive, renamed.RecoveryRequired));
         await DanteTestHost.Until(() => !renames.IsEmpty);
         Assert.Equal(["Stage>Stage-2"], renames);
+
+        var caseOnly = await service.RenameAsync(new(Stage, "Stage-2", "STAGE-2"));
+        Assert.Equal((true, "STAGE-2", false), (caseOnly.Success, caseOnly.ObservedName, caseOnly.RecoveryRequired));
     }
 }

@@ -13,6 +13,7 @@ public class DanteRoutingServiceTests
 
     private static readonly string Console = DanteTestHost.Device("Console", "001DC1FFFE000002",
         "lock = 1\ninterface = 192.168.1.20 | 1000\ninterface = 192.168.2.20 | 1000\ntx = 1 | audio | Main L\n" +
+        "tx = 1 | video | Cam 1 | 255 | 0x0010\ntx = 2 | video | Cam 2 | 255 | 0x0200\n" +
         "rx = 1 | audio | In 1 | Stage | Mic 1\nrx = 2 | audio | In 2\nrx = 1 | video | Video In");
 
     [Fact]
@@ -32,7 +33,7 @@ public class DanteRoutingServiceTests
         Assert.Equal(["Console", "Stage"], catalog.DeviceNames);
         var console = appeared["Console"];
         Assert.Equal(["In 1", "In 2", "Video In"], console.RxChannels.Select(c => c.Name));
-        Assert.Equal(["Main L"], console.TxChannels.Select(c => c.Name));
+        Assert.Equal(["Main L", "Cam 1", "Cam 2"], console.TxChannels.Select(c => c.Name));
         var subscription = Assert.Single(console.InitialSubscriptions, s => s.SubscribedDeviceName is not null);
         Assert.Equal((MediaType.Audio, (ushort)1, "Stage", "Mic 1", "Connected"), (subscription.MediaType,
             subscription.RxChannelId, subscription.SubscribedDeviceName, subscription.SubscribedChannelName, subscription.StatusText));
@@ -53,7 +54,8 @@ public class DanteRoutingServiceTests
 
         Assert.Equal([(MediaType.Audio, (ushort)1, "In 1"), (MediaType.Audio, (ushort)2, "In 2"), (MediaType.Video, (ushort)1, "Video In")],
             rx.Select(c => (c.MediaType, c.Id, c.Name)));
-        Assert.Equal(["Main L"], tx.Select(c => c.DefaultName));
+        Assert.Equal([("Main L", VideoSignalState.None), ("Cam 1", VideoSignalState.Ok), ("Cam 2", VideoSignalState.Problem)],
+            tx.Select(c => (c.DefaultName, ExtStatusClassifier.Classify(c.ExtStatusCode))));
         Assert.True(routing.TryGetCachedDeviceSubscriptions("Console", out var cached));
         Assert.Equal(["Stage", null, null], cached.Select(s => s.SubscribedDeviceName));
         Assert.Equal(cached.Select(s => s.RxChannelId), routing.GetDeviceSubscriptions("Console").Select(s => s.RxChannelId));

@@ -196,6 +196,33 @@ public sealed class PresetLiveTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ApplyFullSequence_RxNamesWithoutSubscriptions_AreRestoredAsInLegacy()
+    {
+        var presets = Presets();
+        var preset = await presets.CaptureAsync(["Console"], "Show", PresetCaptureElements.RxChannelNames);
+        await Routing.BatchRenameRxChannelsAsync("Console", [new(1, MediaType.Audio, "Spare")]);
+
+        var result = await presets.ApplyAsync(preset, new RoleAssignmentService().AutoAssign(preset.Devices, Pool()),
+            elements: PresetCaptureElements.RxChannelNames, options: new(PresetApplyMode.ThirdPartyFullSequence));
+
+        Assert.Equal(PresetOperationStatus.Success, result.Status);
+        Assert.Equal(["In 1", "In 2"], (await Routing.GetDeviceChannelsAsync("Console")).rxChannels.Select(c => c.Name));
+    }
+
+    [Fact]
+    public async Task ApplyFullSequence_ARoleThatCapturedNoRxSubscriptions_KeepsItsLiveSubscriptions()
+    {
+        var presets = Presets();
+        var preset = await presets.CaptureAsync(["Console"], "Show", PresetCaptureElements.TxChannelLabels);
+
+        var result = await presets.ApplyAsync(preset, new RoleAssignmentService().AutoAssign(preset.Devices, Pool()),
+            options: new(PresetApplyMode.ThirdPartyFullSequence));
+
+        Assert.Equal(PresetOperationStatus.Success, result.Status);
+        Assert.Equal([("Stage", "Mic 1"), (null, null)], Subscriptions("Console"));
+    }
+
+    [Fact]
     public async Task Batch_RunsEachFileEveryRound_WritesTheReport_StopsAtAFailureOrGoesOn()
     {
         var presets = Presets();

@@ -117,12 +117,15 @@ public sealed class DanteDeviceRenameService : IDanteDeviceRenameService
         while (true)
         {
             var devices = _discovery.Devices;
-            var renamed = devices.FirstOrDefault(d => DanteDeviceIdentity.Matches(d, request.Identity, request.DesiredName));
+            // Names are compared exactly here, so a rename that changes only the case is seen.
+            var renamed = devices.FirstOrDefault(d => DanteDeviceIdentity.Matches(d, request.Identity)
+                                                      && string.Equals(d.Name, request.DesiredName, StringComparison.Ordinal));
             result = result with
             {
                 ObservedName = renamed?.Name ?? result.ObservedName,
                 SameIdentityRediscovered = renamed is not null,
-                OldNameRetired = !devices.Any(d => DanteDeviceIdentity.Matches(d, request.Identity, request.CurrentName))
+                OldNameRetired = !devices.Any(d => DanteDeviceIdentity.Matches(d, request.Identity)
+                                                   && string.Equals(d.Name, request.CurrentName, StringComparison.Ordinal))
             };
             if (result.SameIdentityRediscovered && result.OldNameRetired)
             {

@@ -91,7 +91,8 @@ public sealed partial class DanteRoutingService
                 Id = _nativeApi.DrTxChannelGetId(channel),
                 MediaType = (MediaType)_nativeApi.DrTxChannelGetMediaType(channel),
                 Name = Text(_nativeApi.DrTxChannelGetName(channel)),
-                DefaultName = Text(_nativeApi.DrTxChannelGetDefaultName(channel))
+                DefaultName = Text(_nativeApi.DrTxChannelGetDefaultName(channel)),
+                ExtStatusCode = _nativeApi.DrTxChannelGetExtStatus(channel)
             });
         }
 

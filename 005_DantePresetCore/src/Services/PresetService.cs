@@ -14,8 +14,8 @@ namespace DantePreset.Core.Services;
 /// Loads, saves, captures and applies presets. An apply renames devices first (the rename planner
 /// orders the steps, the rename service runs them), then sets TX labels and TX flows and then the
 /// RX channels: ThirdPartyFullSequence runs each phase on every device before the next phase and
-/// the RX channels through the third-party RX sequence; Legacy runs every phase of one device
-/// before the next device and sets only the RX channels the preset lists.
+/// the RX channels of roles with RX subscriptions through the third-party RX sequence; Legacy runs
+/// every phase of one device before the next device and sets only the RX channels the preset lists.
 /// </summary>
 public sealed class PresetService : IPresetService
 {
@@ -191,19 +191,30 @@ public sealed class PresetService : IPresetService
                 new(PresetApplyPhase.TxChannelLabels, PresetCaptureElements.TxChannelLabels, "BatchRenameTxChannelsAsync", ApplyTxLabelsAsync),
                 new(PresetApplyPhase.TxFlowDelete, PresetCaptureElements.TxFlows, "DeleteMulticastTxFlowsAsync", DeleteTxFlowsAsync),
                 new(PresetApplyPhase.TxFlowCreate, PresetCaptureElements.TxFlows, "CreateMulticastTxFlowsAsync", CreateTxFlowsAsync),
+                new(PresetApplyPhase.RxChannelNames, PresetCaptureElements.RxChannelNames, "BatchRenameRxChannelsAsync", ApplyRxNamesAsync),
             ];
             foreach (var step in steps)
             {
-                foreach (var state in states)
+                // A role without RX subscriptions gets its RX names here; the RX sequence sets the others.
+                foreach (var state in states.Where(state => step.Phase != PresetApplyPhase.RxChannelNames
+                    || !Selects(state, PresetCaptureElements.RxChannelSubscriptions)))
                     await RunPhaseAsync(state, step).ConfigureAwait(false);
             }
 
-            // The RX sequence addresses each device by the name the rename phase left it with.
-            if ((elements & PresetElementSets.RxChannelState) != 0)
+            // The RX sequence addresses each device by the name the rename phase left it with. It
+            // rewrites only the roles with RX subscriptions; the others stay for resolving sources.
+            if (elements.HasFlag(PresetCaptureElements.RxChannelSubscriptions))
             {
                 rxResult = await rxApplier.ApplyAsync(
                     states.Where(state => !state.Failed)
-                        .Select(state => state.Assignment with { AssignedDeviceName = state.CurrentDeviceName, AssignedInstanceId = state.DeviceIdentity })
+                        .Select(state => state.Assignment with
+                        {
+                            AssignedDeviceName = state.CurrentDeviceName,
+                            AssignedInstanceId = state.DeviceIdentity,
+                            Role = Selects(state, PresetCaptureElements.RxChannelSubscriptions)
+                                ? state.Assignment.Role
+                                : state.Assignment.Role with { RxChannels = [] }
+                        })
                         .ToList(),
                     progress, ct, elements, options).ConfigureAwait(false);
             }
