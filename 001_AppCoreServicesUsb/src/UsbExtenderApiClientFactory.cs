@@ -10,6 +10,7 @@ namespace App.Core.Services.Usb;
 public class UsbExtenderApiClientFactory : IUsbExtenderApiClientFactory, IDisposable
 {
     private readonly ConcurrentDictionary<string, ClientHolder> _clients = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentQueue<ClientHolder> _replaced = new();
 
     public IUsbExtenderApiClient GetOrCreate(string deviceIp, DeviceCredentials? credentials = null)
     {
@@ -40,9 +41,9 @@ public class UsbExtenderApiClientFactory : IUsbExtenderApiClientFactory, IDispos
             var updatedHolder = CreateHolder(deviceIp, credentials);
             if (_clients.TryUpdate(deviceIp, updatedHolder, holder))
             {
-                // The old HttpClient is disposed while callers that already received its client
-                // may still use it.
-                holder.Dispose();
+                // Callers that already received the old client may still use it, so its HttpClient
+                // is kept until DisposeAll.
+                _replaced.Enqueue(holder);
                 return updatedHolder.Client;
             }
 
@@ -82,6 +83,11 @@ public class UsbExtenderApiClientFactory : IUsbExtenderApiClientFactory, IDispos
             {
                 holder.Dispose();
             }
+        }
+
+        while (_replaced.TryDequeue(out var replaced))
+        {
+            replaced.Dispose();
         }
     }
 

@@ -19,6 +19,7 @@ public sealed class DanteRuntime : IDisposable
     /// for its owner to dispose.
     /// </summary>
     private readonly bool _ownsDispatcher;
+    private readonly ILoggerFactory? _loggerFactory;
     private volatile bool _disposed;
 
     public RuntimeState State { get; private set; }
@@ -39,7 +40,7 @@ public sealed class DanteRuntime : IDisposable
         _dispatcher = dispatcher ?? throw new ArgumentNullException(nameof(dispatcher));
         // Without an injected logger a console logger is created, so log output is never silently
         // dropped.
-        _logger = logger ?? LoggerFactory.Create(b => b.AddConsole()).CreateLogger<DanteRuntime>();
+        _logger = logger ?? (_loggerFactory = LoggerFactory.Create(b => b.AddConsole())).CreateLogger<DanteRuntime>();
         _ownsDispatcher = ownsDispatcher;
     }
 
@@ -85,7 +86,12 @@ public sealed class DanteRuntime : IDisposable
         }
         catch (Exception ex)
         {
-            State = RuntimeState.Uninitialized;
+            // A second Start while running leaves the running loop's state alone.
+            if (State != RuntimeState.Running)
+            {
+                State = RuntimeState.Uninitialized;
+            }
+
             _logger.LogCritical(ex, "Failed to start DanteRuntime. OperationId={OperationId}", operationId);
             throw;
         }
@@ -94,7 +100,7 @@ public sealed class DanteRuntime : IDisposable
         // again before the cancellation exception escapes.
         if (ct.IsCancellationRequested)
         {
-            Stop();
+            _dispatcher.Stop();
             ct.ThrowIfCancellationRequested();
         }
 
@@ -137,6 +143,7 @@ public sealed class DanteRuntime : IDisposable
             disposableDispatcher.Dispose();
         }
 
+        _loggerFactory?.Dispose();
         _disposed = true;
     }
 }

@@ -26,7 +26,7 @@ public sealed class OipDeviceStub : IDisposable
     private static readonly Dictionary<string, string[]> Accepted = new()
     {
         ["VdoUsbExtCamCtrl"] = ["0", "1"],
-        ["UVCCamOnOff"] = ["0", "1"],
+        ["UVCCamOnOff"] = ["on", "off"],
         ["UVCCamAudioSrc"] = ["1", "2", "3"],
         ["cDanteOnOff"] = ["on", "off"],
         ["RtspOnOff"] = ["on", "off"],
@@ -140,8 +140,7 @@ public sealed class OipDeviceStub : IDisposable
                 return (400, "{\"STATUS\":\"NG\",\"ERRCODE\":\"1\"}");
             }
 
-            // UVCCamOnOff is written 1/0 and reported on/off.
-            writes.Add((ReadNames.GetValueOrDefault(key, key), key == "UVCCamOnOff" ? (value == "1" ? "on" : "off") : value));
+            writes.Add((ReadNames.GetValueOrDefault(key, key), value));
         }
 
         foreach (var (name, value) in writes)

@@ -57,6 +57,13 @@ public class ConmonServicesTests
         seen = Volatile.Read(ref received);
         await Task.Delay(300);
         Assert.Equal(seen, Volatile.Read(ref received));
+
+        // A lease released while its session is still starting leaves no session running.
+        service.Acquire().Dispose();
+        await Task.Delay(300);
+        seen = Volatile.Read(ref received);
+        await Task.Delay(300);
+        Assert.Equal(seen, Volatile.Read(ref received));
     }
 
     [Fact]

@@ -19,6 +19,7 @@ public class DanteRuntimeTests
 
         // The stand-in refuses a second DapiNew until DapiDelete has run.
         using var again = new DanteRuntime(new NativeDapiApiImpl());
+        Assert.Throws<OperationCanceledException>(() => again.Start(new CancellationToken(true)));
         again.Start();
         Assert.Equal(RuntimeState.Running, again.State);
     }

@@ -255,6 +255,10 @@ public sealed class PresetLiveTests : IAsyncLifetime
         Assert.Equal([("good.xml", "Success"), ("blocked.xml", "GatingBlocked")], (await RunAsync(AdvancedPresetBatchOnFailurePolicy.StopBatch)).Select(row => (row[1], row[4])));
         Assert.Equal(4, delays);
         Assert.False(uiLock.Held);
+
+        var poolFailed = await new AdvancedPresetFileExecutor(presets, new RoleAssignmentService(), new PresetLoadGatingService(new RoleAssignmentService()),
+            _ => Task.FromException<LoadPresetDevicePool>(new IOException("Pool query failed"))).ExecuteAsync(good, 1);
+        Assert.Equal((AdvancedPresetBatchOutcome.ApplyFailure, "Pool query failed"), (poolFailed.Record.Outcome, poolFailed.Record.Message));
     }
 
     private sealed class Reports : List<PresetApplyProgress>, IProgress<PresetApplyProgress>

@@ -137,12 +137,17 @@ public sealed partial class DanteBrowseSession : IDisposable, IAsyncDisposable
     /// </summary>
     public void StopBrowsing()
     {
-        if (!TryTransitionToStopped(out var handle))
+        // The stop runs under the lock that dispose takes before it deletes the handle.
+        lock (_syncRoot)
         {
-            return;
+            if (!TryTransitionToStopped(out var handle))
+            {
+                return;
+            }
+
+            _nativeApi.DbBrowseStop(handle);
         }
 
-        _nativeApi.DbBrowseStop(handle);
         _logger.LogInformation("DanteBrowseSession stopped.");
     }
 
@@ -426,8 +431,7 @@ public sealed partial class DanteBrowseSession : IDisposable, IAsyncDisposable
                 return false;
             }
 
-            // The flag is cleared under the lock, so only one caller gets the handle. DbBrowseStop
-            // then runs outside the lock.
+            // The flag is cleared under the lock, so only one caller gets the handle.
             _browsing = false;
             browseHandle = _browseHandle;
             return true;

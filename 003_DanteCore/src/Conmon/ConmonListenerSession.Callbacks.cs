@@ -14,10 +14,20 @@ public sealed partial class ConmonListenerSession
     /// </summary>
     private readonly object _syncRoot = new();
     /// <summary>
+    /// Held across native calls on the client outside the native callbacks, and by Stop while it
+    /// tears the client down, so no call runs on a deleted client. Native callbacks run on the
+    /// dispatcher thread that executes these calls, so they never take it.
+    /// </summary>
+    private readonly Lock _clientGate = new();
+    /// <summary>
     /// Keyed by the request id the native library returns. An entry stays until OnNativeResponse
     /// removes it or Stop clears the map.
     /// </summary>
     private readonly Dictionary<nint, PendingRequest> _pendingRequests = new();
+    /// <summary>
+    /// Results of responses that came before their request was tracked, until it is.
+    /// </summary>
+    private readonly Dictionary<nint, int> _earlyResponses = new();
     /// <summary>
     /// Native callbacks only write to this channel, and one consumer task calls OnNext on the
     /// subjects. Writers use TryWrite, so the Wait full mode never blocks them, and a full channel
@@ -131,14 +141,14 @@ public sealed partial class ConmonListenerSession
 
     private void UnregisterCallbacks()
     {
-        lock (_syncRoot)
+        using (_clientGate.EnterScope())
         {
             UnregisterCallbacksUnsafe();
         }
     }
 
     /// <summary>
-    /// The caller must hold _syncRoot.
+    /// The caller must hold _syncRoot while starting, else _clientGate.
     /// </summary>
     private void UnregisterCallbacksUnsafe()
     {
@@ -257,8 +267,7 @@ public sealed partial class ConmonListenerSession
     }
 
     /// <summary>
-    /// A response whose id is not pending is ignored, for example one arriving after Stop cleared
-    /// the map.
+    /// A response whose id is not pending yet is kept until its sender tracks the request.
     /// </summary>
     private void OnNativeResponse(nint client, nint requestId, int result)
     {
@@ -267,6 +276,7 @@ public sealed partial class ConmonListenerSession
         {
             if (!_pendingRequests.TryGetValue(requestId, out pending))
             {
+                _earlyResponses[requestId] = result;
                 return;
             }
 
@@ -344,6 +354,8 @@ public sealed partial class ConmonListenerSession
             throw new ArgumentException("Target device name is required.", nameof(targetDeviceName));
         }
 
+        // Held until the send returns, so Stop cannot delete the client under it.
+        using var clientScope = _clientGate.EnterScope();
         nint client;
         lock (_syncRoot)
         {
@@ -386,8 +398,19 @@ public sealed partial class ConmonListenerSession
 
         lock (_syncRoot)
         {
-            _pendingRequests[requestId] = new PendingRequest(kind, target);
+            // The response may have come on the dispatcher thread before this call.
+            if (!_earlyResponses.Remove(requestId, out var earlyResult))
+            {
+                _pendingRequests[requestId] = new PendingRequest(kind, target);
+                return;
+            }
+
+            result = earlyResult;
         }
+
+        TryEnqueueEvent(
+            ConmonEventEnvelope.FromOperationResult(new ConmonOperationResult(kind, target, result)),
+            "operation result");
     }
 
     /// <summary>

@@ -24,8 +24,7 @@ public sealed partial class ConmonListenerSession : IDisposable, IAsyncDisposabl
     private readonly ILogger<ConmonListenerSession> _logger;
 
     /// <summary>
-    /// Zero whenever no native client exists. ClientHandle and TryGetLocalNetworks read it without
-    /// the lock.
+    /// Zero whenever no native client exists. ClientHandle reads it without a lock.
     /// </summary>
     private nint _clientHandle;
     private bool _started;
@@ -110,9 +109,15 @@ public sealed partial class ConmonListenerSession : IDisposable, IAsyncDisposabl
     /// </summary>
     public ConmonNetworksSnapshot? TryGetLocalNetworks()
     {
-        // The field is copied once so the check and the native call see the same value while Stop
-        // may zero it.
-        var handle = _clientHandle;
+        // Stop clears _started before it deletes the client under _clientGate, so the handle read
+        // here stays valid through the native call.
+        using var clientScope = _clientGate.EnterScope();
+        nint handle;
+        lock (_syncRoot)
+        {
+            handle = _started ? _clientHandle : nint.Zero;
+        }
+
         if (handle == nint.Zero)
         {
             return null;
@@ -170,9 +175,9 @@ public sealed partial class ConmonListenerSession : IDisposable, IAsyncDisposabl
     }
 
     /// <summary>
-    /// Flags are reset under the lock, but disconnect and delete run without it. Native callbacks
-    /// that lock _syncRoot during teardown can therefore still finish. Calling Stop when not
-    /// started does nothing.
+    /// Flags are reset under the lock, but unregister, disconnect and delete run under _clientGate
+    /// instead. Native callbacks that lock _syncRoot during teardown can therefore still finish.
+    /// Calling Stop when not started does nothing.
     /// </summary>
     public void Stop()
     {
@@ -190,9 +195,12 @@ public sealed partial class ConmonListenerSession : IDisposable, IAsyncDisposabl
             _remoteConfigurationInProgress = false;
         }
 
-        UnregisterCallbacks();
-        _nativeApi.ConmonClientDisconnect(client);
-        _nativeApi.ConmonClientDelete(client);
+        using (_clientGate.EnterScope())
+        {
+            UnregisterCallbacks();
+            _nativeApi.ConmonClientDisconnect(client);
+            _nativeApi.ConmonClientDelete(client);
+        }
 
         lock (_syncRoot)
         {
@@ -202,9 +210,9 @@ public sealed partial class ConmonListenerSession : IDisposable, IAsyncDisposabl
                 _clientHandle = nint.Zero;
             }
 
-            // These requests belonged to the deleted client. A later response with one of their
-            // ids is ignored.
+            // These requests belonged to the deleted client.
             _pendingRequests.Clear();
+            _earlyResponses.Clear();
         }
     }
 

@@ -14,6 +14,7 @@ public sealed class DanteNativeDispatcher : IDanteNativeDispatcher, IDisposable
 {
     private readonly TimeSpan _stopJoinTimeout;
     private readonly ILogger<DanteNativeDispatcher> _logger;
+    private readonly ILoggerFactory? _loggerFactory;
     private readonly ConcurrentQueue<IDispatcherWorkItem> _workItems = new();
     private readonly AutoResetEvent _workAvailable = new(false);
     private readonly object _lifecycleSync = new();
@@ -38,7 +39,7 @@ public sealed class DanteNativeDispatcher : IDanteNativeDispatcher, IDisposable
         ILogger<DanteNativeDispatcher>? logger = null)
     {
         _stopJoinTimeout = stopJoinTimeout ?? TimeSpan.FromSeconds(5);
-        _logger = logger ?? LoggerFactory.Create(builder => builder.AddConsole())
+        _logger = logger ?? (_loggerFactory = LoggerFactory.Create(builder => builder.AddConsole()))
             .CreateLogger<DanteNativeDispatcher>();
     }
 
@@ -260,6 +261,7 @@ public sealed class DanteNativeDispatcher : IDanteNativeDispatcher, IDisposable
         }
 
         _workAvailable.Dispose();
+        _loggerFactory?.Dispose();
     }
 
     private void RunLoop(

@@ -170,6 +170,7 @@ public sealed class DanteFacade : IDanteFacade
         DeviceHydrationState state,
         CancellationToken cancellationToken)
     {
+        var drained = false;
         try
         {
             while (true)
@@ -196,6 +197,7 @@ public sealed class DanteFacade : IDanteFacade
                     if (!state.HasPendingUpdate)
                     {
                         state.IsProcessing = false;
+                        drained = true;
                         break;
                     }
 
@@ -212,13 +214,16 @@ public sealed class DanteFacade : IDanteFacade
         }
         finally
         {
-            // Resets the flags on cancellation and on unexpected exceptions too. Without this,
+            // Resets the flags on cancellation and on unexpected exceptions. Without this,
             // IsProcessing would stay true and every later discovery for the device would only be
-            // marked pending.
-            lock (state.SyncRoot)
+            // marked pending. After a normal exit they may already belong to a newer loop.
+            if (!drained)
             {
-                state.IsProcessing = false;
-                state.HasPendingUpdate = false;
+                lock (state.SyncRoot)
+                {
+                    state.IsProcessing = false;
+                    state.HasPendingUpdate = false;
+                }
             }
         }
     }

@@ -10,9 +10,7 @@ internal sealed class PendingRoutingResponse : IDisposable
 {
     private readonly DanteRoutingDevice _device;
     private nint _requestId;
-    private nint _bufferedRequestId;
-    private int _bufferedResult;
-    private bool _hasBufferedResponse;
+    private readonly Dictionary<nint, int> _bufferedResponses = new();
     private int _isDisposed;
     private readonly TaskCompletionSource<int> _tcs =
         new(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -29,12 +27,10 @@ internal sealed class PendingRoutingResponse : IDisposable
         lock (_sync)
         {
             _requestId = requestId;
-            // Only one early reply is kept, and it counts only if its id matches; a buffered reply
-            // for another id is left unused.
-            if (_hasBufferedResponse && _bufferedRequestId == requestId)
+            // Early replies are kept per id, and only the one whose id matches counts.
+            if (_bufferedResponses.TryGetValue(requestId, out var bufferedResult))
             {
-                _hasBufferedResponse = false;
-                _tcs.TrySetResult(_bufferedResult);
+                _tcs.TrySetResult(bufferedResult);
             }
         }
     }
@@ -69,9 +65,7 @@ internal sealed class PendingRoutingResponse : IDisposable
             // Response arrived before BindRequest executed.
             if (_requestId == IntPtr.Zero)
             {
-                _bufferedRequestId = requestId;
-                _bufferedResult = result;
-                _hasBufferedResponse = true;
+                _bufferedResponses.TryAdd(requestId, result);
             }
         }
     }

@@ -107,6 +107,15 @@ public sealed class TransmitSignalService : ITransmitSignalService, IDisposable
                 }, CancellationToken.None).ConfigureAwait(false);
 
                 _logger.LogInformation("Device View telemetry session started.");
+
+                // A release while the session was starting found nothing to stop.
+                lock (_gate)
+                {
+                    if (_refCount == 0)
+                    {
+                        StopSessionNoLock();
+                    }
+                }
             }
             catch (Exception ex)
             {

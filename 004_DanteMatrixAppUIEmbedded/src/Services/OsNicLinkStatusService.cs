@@ -26,6 +26,7 @@ namespace DanteMatrixApp.UI.Embedded.Services
         private readonly INetworkInterfaceSettingsStore _settingsStore;
         private readonly ILogger<OsNicLinkStatusService> _logger;
         private readonly object _gate = new();
+        private readonly Lock _evaluateLock = new();
 
         private Timer? _timer;
         private bool _started;
@@ -64,7 +65,7 @@ namespace DanteMatrixApp.UI.Embedded.Services
                 System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged += OnNetworkChanged;
                 System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged += OnNetworkChanged;
                 // A due time of zero runs the first check at once on a thread pool thread.
-                // Evaluate also runs from network change events and Refresh, without the lock.
+                // Evaluate also runs from network change events and Refresh, one at a time.
                 _timer = new Timer(_ => Evaluate(), null, TimeSpan.Zero, PollInterval);
             }
         }
@@ -80,6 +81,8 @@ namespace DanteMatrixApp.UI.Embedded.Services
                 return;
             }
 
+            // One check at a time, so an older result never overwrites a newer one.
+            using var evaluation = _evaluateLock.EnterScope();
             NetworkLinkStatus newPrimary;
             NetworkLinkStatus newSecondary;
             bool newSecondaryConfigured;

@@ -65,7 +65,20 @@ public sealed class AdvancedPresetFileExecutor
 
         // The device pool is fetched only after the preset loads and has devices, so missing or
         // empty files cost no network query.
-        var context = await _devicePoolProvider(ct).ConfigureAwait(true);
+        LoadPresetDevicePool context;
+        try
+        {
+            context = await _devicePoolProvider(ct).ConfigureAwait(true);
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch (Exception ex)
+        {
+            return ApplyFailureResult(runId, fileName, roundNumber, stopwatch, 0, Array.Empty<string>(), ex.Message);
+        }
+
         // Counts and names come from the authoritative devices, while matching and the empty check
         // use all devices, so the record can show zero devices even when matching went ahead.
         var devicePoolCount = context.AuthoritativeDevices.Count;

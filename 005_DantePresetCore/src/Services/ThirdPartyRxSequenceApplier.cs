@@ -87,6 +87,9 @@ internal sealed class ThirdPartyRxSequenceApplier
             {
                 state.FailPreflight("Third-party RX sequence requires RxChannelSubscriptions.");
                 Report(state, PresetApplyPhase.Preflight, PresetApplyPhaseOutcome.Failure, 0);
+                // No phase runs after this, so the receiver is done and its three phases count.
+                state.IsTerminal = true;
+                Report(state, PresetApplyPhase.Completed, PresetApplyPhaseOutcome.Failure, 3);
             }
             return CreateResult(states, applyId, options.Mode);
         }
@@ -222,6 +225,9 @@ internal sealed class ThirdPartyRxSequenceApplier
         // The failed set is read again at the start of each phase, so a failure in an earlier
         // phase stops the later ones for that receiver only.
         var phaseStates = receiverStates.Where(state => !state.Failed).ToList();
+        // A skipped receiver still advances the completed count, so progress reaches the total.
+        foreach (var state in receiverStates.Where(state => state.Failed))
+            reportPhase(state, phase, PresetApplyPhaseOutcome.NoOp, 1);
         await RunBoundedAsync(phaseStates, async state =>
         {
             var stopwatch = Stopwatch.StartNew();

@@ -394,7 +394,7 @@ public sealed class OipDeviceClient : IOipDeviceClient
 
     public async Task<VirtualUsbResult> SetVirtualUsbEnabledAsync(bool enabled, CancellationToken cancellationToken = default)
     {
-        var value = enabled ? "1" : "0";
+        var value = enabled ? "on" : "off";
         _logger.LogInformation("Setting Virtual USB enabled={Value} on {DeviceIp}", value, _deviceIp);
 
         await PostVideoCgiAsync($"UVCCamOnOff={value}", cancellationToken);
