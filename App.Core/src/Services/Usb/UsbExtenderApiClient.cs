@@ -174,7 +174,7 @@ public class UsbExtenderApiClient : IUsbExtenderApiClient
                 UsbTelemetryLogger.LogApiCall("GET", url, false, correlationId);
 
                 // Check if it's an auth error (device is online but credentials wrong)
-                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
                     return new UsbDeviceState
                     {
@@ -239,7 +239,7 @@ public class UsbExtenderApiClient : IUsbExtenderApiClient
             {
                 UsbTelemetryLogger.LogApiCall("GET", url, false, correlationId);
 
-                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
                     return new UsbDeviceState
                     {

@@ -91,7 +91,7 @@ public class UsbExtenderApiClientFactory : IUsbExtenderApiClientFactory, IDispos
         }
     }
 
-    private UsbExtenderApiClientFactory.ClientHolder CreateHolder(string deviceIp, DeviceCredentials? credentials)
+    private ClientHolder CreateHolder(string deviceIp, DeviceCredentials? credentials)
     {
         var handler = new HttpClientHandler
         {
