@@ -67,7 +67,7 @@ namespace CrosspointMatrix.UI.ViewModels
             }
         }
 
-        public CrosspointCellViewModel(MatrixNode rxNode, MatrixNode txNode, CrosspointViewModel c)
+        public CrosspointCellViewModel(MatrixNode rxNode, MatrixNode txNode, CrosspointViewModel matrix)
         {
             RxNode = rxNode;
             TxNode = txNode;
