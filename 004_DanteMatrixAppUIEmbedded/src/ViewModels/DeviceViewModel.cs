@@ -41,7 +41,7 @@ public partial class DeviceViewModel : ObservableObject, IDisposable
         _loc = loc;
         // Falls back to the current thread's dispatcher when no WPF application exists, for
         // example in tests.
-        _dispatcher = System.Windows.Application.Current?.Dispatcher ?? Dispatcher.CurrentDispatcher;
+        _dispatcher = Application.Current?.Dispatcher ?? Dispatcher.CurrentDispatcher;
 
         TransmitChannels = new TransmitChannelsViewModel(routingService, signalService, renameConfirmation, loc, logger, _dispatcher);
         MulticastFlows = new MulticastTxFlowsViewModel(routingService, deviceCatalog, dialogService, loc, logger, _dispatcher);
@@ -127,7 +127,7 @@ public partial class DeviceViewModel : ObservableObject, IDisposable
 
     private Window? FindOwnerWindow()
     {
-        System.Windows.Application? application = System.Windows.Application.Current;
+        Application? application = Application.Current;
         if (application is null)
         {
             return null;
@@ -137,7 +137,7 @@ public partial class DeviceViewModel : ObservableObject, IDisposable
         // with its device window; null leaves it unowned.
         return application.Windows
             .OfType<Window>()
-            .FirstOrDefault(w => ReferenceEquals(((FrameworkElement)w).DataContext, this));
+            .FirstOrDefault(w => ReferenceEquals(w.DataContext, this));
     }
 
     /// <summary>

@@ -81,7 +81,7 @@ public sealed partial class MulticastTxFlowRowViewModel : ObservableObject
 	{
 		if (!string.IsNullOrEmpty(channel.ChannelName))
 		{
-			return channel.ChannelName!;
+			return channel.ChannelName;
 		}
 
 		// An unnamed channel shows its ID padded to two digits, so 3 becomes "03" and 12 stays

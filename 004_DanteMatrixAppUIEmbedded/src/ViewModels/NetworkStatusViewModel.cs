@@ -203,11 +203,8 @@ public partial class NetworkStatusViewModel : ObservableObject
         return view;
     }
 
-    private bool FilterRow(NetworkStatusRowViewModel row)
-    {
-        var target = new DeviceFilterTarget(row.DeviceName, row.ChannelNames, row.Capabilities);
-        return DeviceFilterEvaluator.Matches(target, _currentCriteria);
-    }
+    private bool FilterRow(NetworkStatusRowViewModel row) =>
+        DeviceFilterEvaluator.Matches(new DeviceFilterTarget(row.DeviceName, row.ChannelNames, row.Capabilities), _currentCriteria);
 
     private void ApplyCurrentSort(ICollectionView view)
     {

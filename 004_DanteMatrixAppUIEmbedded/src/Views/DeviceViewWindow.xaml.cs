@@ -30,7 +30,7 @@ namespace DanteMatrixApp.UI.Embedded.Views
             e.Handled = true;
         }
 
-        private void ChannelNameTextBox_Loaded(object sender, System.Windows.RoutedEventArgs e)
+        private void ChannelNameTextBox_Loaded(object sender, RoutedEventArgs e)
         {
             FocusEditingTextBox(sender);
         }
@@ -39,7 +39,7 @@ namespace DanteMatrixApp.UI.Embedded.Views
         /// Covers a text box that is already loaded and only becomes visible when the row enters
         /// edit mode, where Loaded does not fire again.
         /// </summary>
-        private void ChannelNameTextBox_IsVisibleChanged(object sender, System.Windows.DependencyPropertyChangedEventArgs e)
+        private void ChannelNameTextBox_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             FocusEditingTextBox(sender);
         }

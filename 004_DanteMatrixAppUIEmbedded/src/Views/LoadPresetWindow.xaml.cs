@@ -108,7 +108,7 @@ namespace DanteMatrixApp.UI.Embedded.Views
             // ListBoxItem の視覚的な直上にあるかを基準に判定する
             var targetListBox = sender as ListBox;
             var container = FindAncestorOrSelf<ListBoxItem>(
-                targetListBox?.InputHitTest(e.GetPosition(targetListBox)) as System.Windows.DependencyObject);
+                targetListBox?.InputHitTest(e.GetPosition(targetListBox)) as DependencyObject);
 
             e.Effects = container != null ? DragDropEffects.Move : DragDropEffects.None;
             e.Handled = true;
@@ -123,7 +123,7 @@ namespace DanteMatrixApp.UI.Embedded.Views
 
             // Drop 時にも ListBoxItem であることを再確認する
             var container = FindAncestorOrSelf<ListBoxItem>(
-                listBox.InputHitTest(e.GetPosition(listBox)) as System.Windows.DependencyObject);
+                listBox.InputHitTest(e.GetPosition(listBox)) as DependencyObject);
             if (container == null) return;
 
             // 内容がデバイス名文字列の場合のみ受け付ける
@@ -141,8 +141,8 @@ namespace DanteMatrixApp.UI.Embedded.Views
         /// <summary>
         /// 要素自身、または最も近い祖先から、指定型の要素を探す
         /// </summary>
-        private static T? FindAncestorOrSelf<T>(System.Windows.DependencyObject? element)
-            where T : System.Windows.DependencyObject
+        private static T? FindAncestorOrSelf<T>(DependencyObject? element)
+            where T : DependencyObject
         {
             while (element != null)
             {
