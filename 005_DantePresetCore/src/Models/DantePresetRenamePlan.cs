@@ -1,5 +1,3 @@
-using DantePreset.Core.Models;
-
 namespace DantePreset.Core.Models;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using DantePreset.Core;
-
 namespace DantePreset.Core.Models;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using OipDanteMode.Core.Models;
-
 namespace DantePreset.Core.Models;
 
 /// <summary>把 Dante rename 的跨 component 约束建模为独立 component。</summary>

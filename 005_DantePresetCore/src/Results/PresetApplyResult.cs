@@ -43,7 +43,7 @@ public sealed record PresetApplyResult(IReadOnlyList<DeviceApplyOutcome> Outcome
         : Outcomes.All(o => o.Success) ? PresetOperationStatus.Success : PresetOperationStatus.Partial;
 
     /// <summary>
-    /// Alias for <see cref="Status"/> (UX spec convergence: Succeeded, Preflight (cost gate pending), Partial, Failed).
+    /// Alias for <see cref="Status"/> (Succeeded, Preflight (cost gate pending), Partial, Failed).
     /// </summary>
     public PresetOperationStatus Outcome => Status;
 }

@@ -3,7 +3,7 @@ using DantePreset.Core.Models;
 namespace DantePreset.Core.Results;
 
 /// <summary>
-/// One captured preset element within an apply phase: ADV-035 per-element diagnostics.
+/// One captured preset element within an apply phase, for per-element diagnostics.
 /// Success means silent skip, expensive, or an operation that completed; Failed means the element failed;
 /// Partial means a gateway categorized rows as neither success nor failure (aligned with row-level
 /// <see cref="PresetApplyPhaseOutcome.Partial"/> semantics). Partial is classified per-element, not

@@ -3,7 +3,6 @@ namespace DantePreset.Core.Services;
 /// <summary>
 /// 高级预设批量执行历史记录（Advanced Preset Batch Execution Record）。
 /// 单个文件执行尝试的结构化记录，不可变。
-/// 对应规范：010-advanced-preset-batch-execution / data-model.md §执行历史记录。
 /// </summary>
 /// <param name="RunId">批量运行 ID（同一次点击开始的所有记录共享相同 ID）。</param>
 /// <param name="FileName">文件名（不含路径）。</param>

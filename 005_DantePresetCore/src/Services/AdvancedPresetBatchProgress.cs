@@ -4,7 +4,6 @@ namespace DantePreset.Core.Services;
 /// 执行状态实时更新（Execution State Snapshot）。
 /// 由 <see cref="IAdvancedPresetBatchExecutor"/> 的 <c>IProgress&lt;AdvancedPresetBatchProgress&gt;</c>
 /// 回调在后台线程产生，不可变记录。
-/// 对应规范：010-advanced-preset-batch-execution / data-model.md §执行状态快照。
 /// </summary>
 /// <param name="CurrentFileName">当前轮次正在处理的文件名（不含路径）。</param>
 /// <param name="CurrentRound">当前轮次编号（从 1 开始）。</param>

@@ -162,7 +162,7 @@ public sealed class AdvancedPresetFileExecutor
 
         // Skipped applies report no diagnostics even if the service returned some.
         var diagnostics = outcome == AdvancedPresetBatchOutcome.Skip
-            ? Array.Empty<PresetApplyDiagnostic>() as IReadOnlyList<PresetApplyDiagnostic>
+            ? Array.Empty<PresetApplyDiagnostic>()
             : apply.Diagnostics;
 
         return new AdvancedPresetFileExecutionResult(record, diagnostics);

@@ -199,7 +199,7 @@ public sealed class DantePresetPreflightService : IDantePresetPreflightService
         IReadOnlySet<int> assignedDeviceIndexes)
     {
         var hasAssignedCandidate = false;
-        var lowerPriorityCandidates = new List<NetworkDeviceInfo>();
+        var assignedCandidates = new List<NetworkDeviceInfo>();
 
         // Walks priorities in enum declaration order, so that order defines precedence. Reordering
         // or adding enum members changes which rule wins. The first priority with any unassigned
@@ -227,7 +227,7 @@ public sealed class DantePresetPreflightService : IDantePresetPreflightService
             if (unassignedCandidates.Length == 0)
             {
                 hasAssignedCandidate = true;
-                lowerPriorityCandidates.AddRange(candidates.Select(candidate => candidate.Device));
+                assignedCandidates.AddRange(candidates.Select(candidate => candidate.Device));
                 continue;
             }
 
@@ -258,7 +258,7 @@ public sealed class DantePresetPreflightService : IDantePresetPreflightService
             hasAssignedCandidate
                 ? DanteRolePreflightFailureReason.CandidateAlreadyAssigned
                 : DanteRolePreflightFailureReason.NoCandidate,
-            lowerPriorityCandidates);
+            assignedCandidates);
     }
 
     private static IReadOnlyList<IndexedDevice> FindCandidates(

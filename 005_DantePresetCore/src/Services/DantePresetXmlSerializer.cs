@@ -55,7 +55,7 @@ public sealed class DantePresetXmlSerializer : IPresetXmlSerializer
         // not "preset". So an empty document is rejected here and not with a null dereference.
         if (root?.Name.LocalName != XmlNames.Preset)
         {
-            throw new PresetFormatException($"不是有效的 Dante Preset 檔案");
+            throw new PresetFormatException("不是有效的 Dante Preset 檔案");
         }
 
         var version = root.Attribute(XmlNames.Version)?.Value;
@@ -175,7 +175,7 @@ public sealed class DantePresetXmlSerializer : IPresetXmlSerializer
         // is read as Audio.
         var mediaType = element.Attribute(XmlNames.MediaType)?.Value switch
         {
-            var s when s?.Equals(XmlNames.MediaTypeVideo, System.StringComparison.OrdinalIgnoreCase) == true => PresetMediaType.Video,
+            var s when s?.Equals(XmlNames.MediaTypeVideo, StringComparison.OrdinalIgnoreCase) == true => PresetMediaType.Video,
             _ => PresetMediaType.Audio,
         };
         var name = element.Element(XmlNames.Name)?.Value ?? string.Empty;
@@ -201,7 +201,7 @@ public sealed class DantePresetXmlSerializer : IPresetXmlSerializer
         var danteId = ushort.TryParse(element.Attribute(XmlNames.DanteId)?.Value, out var parsedId) ? parsedId : (ushort)0;
         var mediaType = element.Attribute(XmlNames.MediaType)?.Value switch
         {
-            var s when s?.Equals(XmlNames.MediaTypeVideo, System.StringComparison.OrdinalIgnoreCase) == true => PresetMediaType.Video,
+            var s when s?.Equals(XmlNames.MediaTypeVideo, StringComparison.OrdinalIgnoreCase) == true => PresetMediaType.Video,
             _ => PresetMediaType.Audio,
         };
         var label = element.Element(XmlNames.Label)?.Value ?? string.Empty;
@@ -213,7 +213,7 @@ public sealed class DantePresetXmlSerializer : IPresetXmlSerializer
         var danteId = ushort.TryParse(element.Attribute(XmlNames.DanteId)?.Value, out var parsedId) ? parsedId : (ushort)0;
         var mediaType = element.Attribute(XmlNames.MediaType)?.Value switch
         {
-            var s when s?.Equals(XmlNames.MediaTypeVideo, System.StringComparison.OrdinalIgnoreCase) == true => PresetMediaType.Video,
+            var s when s?.Equals(XmlNames.MediaTypeVideo, StringComparison.OrdinalIgnoreCase) == true => PresetMediaType.Video,
             _ => PresetMediaType.Audio,
         };
         var slotChannelIds = element.Elements(XmlNames.Slot)

@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using DantePreset.Core.Models;
 namespace DantePreset.Core.Services;
 public sealed class DeviceRenamePlanner : IDeviceRenamePlanner
@@ -368,14 +367,14 @@ public sealed class DeviceRenamePlanner : IDeviceRenamePlanner
             // suffix, so its tail is kept. Example: a 33-character candidate loses two suffix
             // characters. If the suffix is not longer than the overflow, this attempt number is
             // skipped. The shortened suffix carries over to later attempts.
-            if (candidate.Length > 31)
+            if (candidate.Length > DanteDeviceNameValidator.MaximumLength)
             {
-                var allowedSuffixLength = candidate.Length - 31;
-                if (suffix.Length <= allowedSuffixLength)
+                var overflow = candidate.Length - DanteDeviceNameValidator.MaximumLength;
+                if (suffix.Length <= overflow)
                 {
                     continue;
                 }
-                suffix = suffix[allowedSuffixLength..];
+                suffix = suffix[overflow..];
                 candidate = $"{_options.TemporaryNamePrefix}-{suffix}-{attempt}";
             }
             // Adding to reservedNames claims the candidate, so no later temporary name in any

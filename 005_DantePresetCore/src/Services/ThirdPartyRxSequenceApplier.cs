@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using Microsoft.Extensions.Logging;
 using Dante.Core.Routing;
@@ -188,7 +187,7 @@ internal sealed class ThirdPartyRxSequenceApplier
                         return PhaseExecution.Failure($"Dante mode 未套用：{state.OipOutcome.Reason}", 1, 0);
 
                     return outcome.Kind == OipDanteModeOutcomeKind.NoOp
-                        ? PhaseExecution.NoOp(outcome.Reason?.ToString())
+                        ? PhaseExecution.NoOp(outcome.Reason)
                         : PhaseExecution.Success(1, 0);
                 },
                 Report,
