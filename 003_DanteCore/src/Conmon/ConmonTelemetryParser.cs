@@ -21,20 +21,20 @@ namespace Dante.Core.Conmon
             }
 
             var peaksOut = new byte[MaxValues];
-            var debugOut = new byte[MaxValues];
+            var rxPeaksOut = new byte[MaxValues];
             // Both lengths go in as buffer capacities and come back rewritten by the native layer
             // with counts filled.
-            ushort statusOut = MaxValues;
-            ushort debugLengthInOut = MaxValues;
+            ushort txCount = MaxValues;
+            ushort rxCount = MaxValues;
 
             var result = NativeDanteApi.ConmonTelemetryGetSignalPresence(
                 body,
                 bodyLength,
-                out var debugValueCount,
-                ref statusOut,
+                out var sequenceNumber,
+                ref txCount,
                 peaksOut,
-                ref debugLengthInOut,
-                debugOut);
+                ref rxCount,
+                rxPeaksOut);
             // Any non-zero native result is treated as a decode failure, distinct from a decoded
             // but empty message.
             if (result != AudSuccess)
@@ -45,7 +45,7 @@ namespace Dante.Core.Conmon
             // The native call may report more values than the buffer holds, so the count is
             // clamped to the buffer size; with the 1024-value buffers a report of 2000 yields 1024
             // peaks.
-            int count = Math.Min((int)statusOut, peaksOut.Length);
+            int count = Math.Min(txCount, peaksOut.Length);
             if (count <= 0)
             {
                 return Array.Empty<byte>();

@@ -74,9 +74,9 @@ namespace Dante.Core.Services
             {
                 if (_isRunning) return;
 
-                var ifaceMask = 61u;
+                var browseTypes = 61u;
                 var browseConfig = BuildBrowseConfig();
-                await _session.StartAsync(ifaceMask, browseConfig, cancellationToken).ConfigureAwait(false);
+                await _session.StartAsync(browseTypes, browseConfig, cancellationToken).ConfigureAwait(false);
                 // _isRunning is set only after the session starts successfully, so a failed or
                 // cancelled start can be retried.
                 _isRunning = true;

@@ -253,7 +253,7 @@ public sealed partial class DanteRoutingService
     private Action? UpdateFlows(MonitoredDevice monitored)
     {
         var read = ReadFlows(monitored.Device);
-        var signatures = (JsonSerializer.Serialize(read.TxFlows), JsonSerializer.Serialize(read.Info));
+        var signatures = (TxFlows: JsonSerializer.Serialize(read.TxFlows), Info: JsonSerializer.Serialize(read.Info));
         var previous = monitored.FlowSignatures;
         monitored.FlowSignatures = signatures;
         if (previous is not { } old)
@@ -264,12 +264,12 @@ public sealed partial class DanteRoutingService
         var deviceName = monitored.Device.Name;
         return () =>
         {
-            if (old.TxFlows != signatures.Item1)
+            if (old.TxFlows != signatures.TxFlows)
             {
                 DeviceTxFlowsChanged?.Invoke(this, new DeviceTxFlowsChangedEventArgs { DeviceName = deviceName, Snapshot = read.TxFlows });
             }
 
-            if (old.Info != signatures.Item2)
+            if (old.Info != signatures.Info)
             {
                 DeviceFlowInfoChanged?.Invoke(this, new DeviceFlowInfoChangedEventArgs { DeviceName = deviceName, Snapshot = read.Info });
             }

@@ -35,7 +35,7 @@ internal sealed class RxChannelNoDataDebouncer
         string deviceName,
         IReadOnlyList<RxChannelSubscriptionState> subscriptions)
     {
-        var anyUnsubscribed = false;
+        var anyUnconfirmed = false;
         var now = _utcNow();
 
         foreach (var sub in subscriptions)
@@ -65,10 +65,10 @@ internal sealed class RxChannelNoDataDebouncer
             }
 
             sub.NoDataConfirmed = observation.Confirmed;
-            anyUnsubscribed |= !observation.Confirmed;
+            anyUnconfirmed |= !observation.Confirmed;
         }
 
-        return anyUnsubscribed;
+        return anyUnconfirmed;
     }
 
     public void Reset(string deviceName)
