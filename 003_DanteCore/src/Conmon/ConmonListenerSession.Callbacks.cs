@@ -171,7 +171,7 @@ public sealed partial class ConmonListenerSession
             nint.Zero,
             out _,
             (ushort)(_options?.ChannelType ?? ConmonChannelType.Status),
-            1,
+            (ushort)ConmonChannelDirection.Rx,
             nint.Zero);
         _callbacksRegistered = false;
     }
@@ -202,8 +202,8 @@ public sealed partial class ConmonListenerSession
         }
 
         var state = (ConmonClientState)_nativeApi.ConmonClientGetState(client);
-        var deviceName = NativeStringDecoder.DecodeAnsi(_nativeApi.ConmonClientGetDanteDeviceName(client), 256);
-        var dnsDomainName = NativeStringDecoder.DecodeAnsi(_nativeApi.ConmonClientGetDnsDomainName(client), 256);
+        var deviceName = NativeStringDecoder.DecodeAnsi(_nativeApi.ConmonClientGetDanteDeviceName(client), NativeDanteApi.DanteWrapperConmonDeviceNameLength);
+        var dnsDomainName = NativeStringDecoder.DecodeAnsi(_nativeApi.ConmonClientGetDnsDomainName(client), NativeDanteApi.DanteWrapperConmonDnsDomainNameLength);
         TryEnqueueEvent(
             ConmonEventEnvelope.FromConnection(new ConmonConnectionEvent(state, deviceName, dnsDomainName)),
             "connection state change");
@@ -304,7 +304,7 @@ public sealed partial class ConmonListenerSession
             responseCallback,
             out var monitorRequestId,
             channelType,
-            1,
+            (ushort)ConmonChannelDirection.Rx,
             monitorCallback);
         TrackOrPublishResult(monitorRequestId, ConmonOperationKind.RegisterMonitoring, null, monitorResult);
         if (monitorResult != 0)

@@ -81,14 +81,14 @@ namespace Dante.Core.Conmon.Models
 
                 // A preferred link speed of zero becomes null, meaning not reported.
                 return new ConmonDeviceIdentity(
-                    NativeStringDecoder.DecodeAnsi(pDeviceName, 256),
-                    NativeStringDecoder.DecodeAnsi(pManufacturerId, 17),
-                    NativeStringDecoder.DecodeAnsi(pManufacturerName, 256),
-                    NativeStringDecoder.DecodeAnsi(pModelId, 17),
-                    NativeStringDecoder.DecodeAnsi(pModelName, 256),
-                    NativeStringDecoder.DecodeAnsi(pModelVersion, 64),
-                    NativeStringDecoder.DecodeAnsi(pDeviceType, 17),
-                    NativeStringDecoder.DecodeAnsi(pDeviceTypeString, 256),
+                    NativeStringDecoder.DecodeAnsi(pDeviceName, NativeDanteApi.DanteWrapperConmonIdentityNameLength),
+                    NativeStringDecoder.DecodeAnsi(pManufacturerId, NativeDanteApi.DanteWrapperConmonId64Length),
+                    NativeStringDecoder.DecodeAnsi(pManufacturerName, NativeDanteApi.DanteWrapperConmonIdentityNameLength),
+                    NativeStringDecoder.DecodeAnsi(pModelId, NativeDanteApi.DanteWrapperConmonId64Length),
+                    NativeStringDecoder.DecodeAnsi(pModelName, NativeDanteApi.DanteWrapperConmonIdentityNameLength),
+                    NativeStringDecoder.DecodeAnsi(pModelVersion, NativeDanteApi.DanteWrapperConmonVersionLength),
+                    NativeStringDecoder.DecodeAnsi(pDeviceType, NativeDanteApi.DanteWrapperConmonId64Length),
+                    NativeStringDecoder.DecodeAnsi(pDeviceTypeString, NativeDanteApi.DanteWrapperConmonIdentityNameLength),
                     firmwareVersion,
                     native.PreferredLinkSpeed == 0 ? null : native.PreferredLinkSpeed,
                     softwareVersion);

@@ -31,7 +31,7 @@ public sealed record ConmonIfStats(
             // so decoding must finish here, reading at most 256 bytes.
             fixed (byte* namePtr = native.DeviceName)
             {
-                name = Interop.NativeStringDecoder.DecodeAnsi(namePtr, 256);
+                name = NativeStringDecoder.DecodeAnsi(namePtr, NativeDanteApi.DanteWrapperConmonDeviceNameLength);
             }
         }
 

@@ -50,7 +50,7 @@ public sealed record ConmonInterfaceStatus(
             // The buffer stays pinned only while DecodeAnsi reads it, up to 256 bytes.
             fixed (byte* namePtr = native.DeviceName)
             {
-                name = Interop.NativeStringDecoder.DecodeAnsi(namePtr, 256);
+                name = NativeStringDecoder.DecodeAnsi(namePtr, NativeDanteApi.DanteWrapperConmonDeviceNameLength);
             }
         }
 

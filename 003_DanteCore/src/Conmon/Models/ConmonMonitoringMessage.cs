@@ -32,7 +32,7 @@ public sealed record ConmonMonitoringMessage(
         {
             // The clamp keeps the copy to at most 1448 bytes. BodySize 2000 gives a 1448-byte
             // Payload while BodySize stays 2000; BodySize 0 gives an empty, non-null array.
-            int copyLen = Math.Min((int)native.BodySize, 1448);
+            int copyLen = Math.Min((int)native.BodySize, NativeDanteApi.DanteWrapperConmonMaxBodySize);
             byte[] payload = new byte[copyLen];
             if (copyLen > 0)
                 new ReadOnlySpan<byte>(payloadPtr, copyLen).CopyTo(payload);
@@ -47,8 +47,8 @@ public sealed record ConmonMonitoringMessage(
                 AudinateVersion:    native.AudinateVersion,
                 AudinateType:       native.AudinateType,
                 ProcessId:          native.ProcessId,
-                InstanceId:         NativeStringDecoder.DecodeAnsi(instancePtr, 64),
-                DeviceName:         NativeStringDecoder.DecodeAnsi(deviceNamePtr, 256),
+                InstanceId:         NativeStringDecoder.DecodeAnsi(instancePtr, NativeDanteApi.DanteWrapperConmonInstanceIdLength),
+                DeviceName:         NativeStringDecoder.DecodeAnsi(deviceNamePtr, NativeDanteApi.DanteWrapperConmonDeviceNameLength),
                 Payload:            payload);
         }
     }

@@ -25,8 +25,8 @@ public sealed record ConmonSubscriptionChange(
                 RxStatus:             (ConmonRxStatus)native.RxStatus,
                 ConnectionsAvailable: native.ConnectionsAvailable,
                 ConnectionsActive:    native.ConnectionsActive,
-                DeviceName:           NativeStringDecoder.DecodeAnsi(deviceNamePtr, 256),
-                InstanceId:           NativeStringDecoder.DecodeAnsi(instancePtr, 64));
+                DeviceName:           NativeStringDecoder.DecodeAnsi(deviceNamePtr, NativeDanteApi.DanteWrapperConmonDeviceNameLength),
+                InstanceId:           NativeStringDecoder.DecodeAnsi(instancePtr, NativeDanteApi.DanteWrapperConmonInstanceIdLength));
         }
     }
 }
