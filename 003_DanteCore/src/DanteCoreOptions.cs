@@ -17,7 +17,7 @@ public sealed class DanteCoreOptions
 
     public DanteDeviceRenameOptions DeviceRename { get; } = new();
 
-    public System.TimeSpan DeviceRenameReconciliationWindow { get; set; } = System.TimeSpan.FromSeconds(10);
+    public TimeSpan DeviceRenameReconciliationWindow { get; set; } = TimeSpan.FromSeconds(10);
 
-    public IReadOnlyList<uint> InterfaceIndices { get; set; } = System.Array.Empty<uint>();
+    public IReadOnlyList<uint> InterfaceIndices { get; set; } = Array.Empty<uint>();
 }

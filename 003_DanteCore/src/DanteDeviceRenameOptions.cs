@@ -6,9 +6,9 @@ namespace Dante.Core;
 /// </summary>
 public sealed class DanteDeviceRenameOptions
 {
-    public System.TimeSpan CurrentDeviceActiveTimeout { get; set; } = System.TimeSpan.FromSeconds(10);
-    public System.TimeSpan CallbackTimeout { get; set; } = System.TimeSpan.FromSeconds(10);
-    public System.TimeSpan RediscoveryTimeout { get; set; } = System.TimeSpan.FromSeconds(30);
-    public System.TimeSpan ReopenTimeout { get; set; } = System.TimeSpan.FromSeconds(30);
-    public System.TimeSpan PollInterval { get; set; } = System.TimeSpan.FromMilliseconds(100);
+    public TimeSpan CurrentDeviceActiveTimeout { get; set; } = TimeSpan.FromSeconds(10);
+    public TimeSpan CallbackTimeout { get; set; } = TimeSpan.FromSeconds(10);
+    public TimeSpan RediscoveryTimeout { get; set; } = TimeSpan.FromSeconds(30);
+    public TimeSpan ReopenTimeout { get; set; } = TimeSpan.FromSeconds(30);
+    public TimeSpan PollInterval { get; set; } = TimeSpan.FromMilliseconds(100);
 }

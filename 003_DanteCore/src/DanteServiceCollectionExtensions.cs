@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Concurrent;
-using System.Reactive.Subjects;
 using Dante.Core.Browsing;
 using Dante.Core.Conmon;
 using Dante.Core.DeviceInfo;
@@ -50,7 +48,7 @@ public static class DanteServiceCollectionExtensions
 
         services.AddSingleton<DanteRuntime>();
         services.AddSingleton<DanteBrowseSession>();
-        services.AddSingleton<Dante.Core.Conmon.ConmonListenerSession>();
+        services.AddSingleton<ConmonListenerSession>();
         services.AddSingleton<DanteDeviceFactory>();
         // The pool is created here with the limit read at registration time; it is not re-read
         // from the options afterwards.
@@ -60,16 +58,16 @@ public static class DanteServiceCollectionExtensions
         // another implementation skips initialization.
         services.AddSingleton<IDanteRoutingService, DanteRoutingService>();
         services.AddSingleton<IDanteDeviceRenameService, DanteDeviceRenameService>();
-        services.AddSingleton<Dante.Core.Services.IConmonIdentityQueryClient, Dante.Core.Services.ConmonListenerIdentityQueryClient>();
-        services.AddSingleton<Dante.Core.Services.IConmonDeviceIdentityService, Dante.Core.Services.ConmonDeviceIdentityService>();
-        services.AddSingleton<Dante.Core.Services.IConmonInterfaceQueryClient, Dante.Core.Services.ConmonListenerInterfaceQueryClient>();
-        services.AddSingleton<Dante.Core.Services.IConmonInterfaceStatusService, Dante.Core.Services.ConmonInterfaceStatusService>();
-        services.AddSingleton<Dante.Core.Services.IConmonIfStatsQueryClient, Dante.Core.Services.ConmonListenerIfStatsQueryClient>();
-        services.AddSingleton<Dante.Core.DeviceInfo.IDeviceInfoService, Dante.Core.DeviceInfo.DeviceInfoService>();
+        services.AddSingleton<IConmonIdentityQueryClient, ConmonListenerIdentityQueryClient>();
+        services.AddSingleton<IConmonDeviceIdentityService, ConmonDeviceIdentityService>();
+        services.AddSingleton<IConmonInterfaceQueryClient, ConmonListenerInterfaceQueryClient>();
+        services.AddSingleton<IConmonInterfaceStatusService, ConmonInterfaceStatusService>();
+        services.AddSingleton<IConmonIfStatsQueryClient, ConmonListenerIfStatsQueryClient>();
+        services.AddSingleton<IDeviceInfoService, DeviceInfoService>();
         services.AddSingleton<IDanteFacade, DanteFacade>();
 
         // Telemetry parser, transmit signal service and device catalog
-        services.AddSingleton<Dante.Core.Conmon.IConmonTelemetryParser, Dante.Core.Conmon.ConmonTelemetryParser>();
+        services.AddSingleton<IConmonTelemetryParser, ConmonTelemetryParser>();
         services.AddSingleton<ITransmitSignalService, TransmitSignalService>();
         services.AddSingleton<IDeviceCatalog, DeviceCatalog>();
 

@@ -1,5 +1,6 @@
 using System.Reactive.Subjects;
 using System.Runtime.InteropServices;
+using System.Threading.Channels;
 using Dante.Core.Conmon.Models;
 using Dante.Core.Interop;
 using Microsoft.Extensions.Logging;
@@ -33,13 +34,13 @@ public sealed partial class ConmonListenerSession
     /// subjects. Writers use TryWrite, so the Wait full mode never blocks them, and a full channel
     /// drops the event.
     /// </summary>
-    private readonly System.Threading.Channels.Channel<ConmonEventEnvelope> _channel =
-        System.Threading.Channels.Channel.CreateBounded<ConmonEventEnvelope>(
-            new System.Threading.Channels.BoundedChannelOptions(EventChannelCapacity)
+    private readonly Channel<ConmonEventEnvelope> _channel =
+        Channel.CreateBounded<ConmonEventEnvelope>(
+            new BoundedChannelOptions(EventChannelCapacity)
             {
                 SingleReader = true,
                 SingleWriter = false,
-                FullMode = System.Threading.Channels.BoundedChannelFullMode.Wait,
+                FullMode = BoundedChannelFullMode.Wait,
             });
     private readonly Subject<ConmonConnectionEvent> _connectionChanged = new();
     private readonly Subject<ConmonMonitoringMessage> _messages = new();

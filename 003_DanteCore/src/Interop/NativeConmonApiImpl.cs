@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using Dante.Core.Conmon.Models;
 
 namespace Dante.Core.Interop;

@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 
 namespace Dante.Core.Interop;
 
@@ -1432,7 +1431,7 @@ internal static class NativeDanteApi
     // ---- Native struct definitions ----
 
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    public unsafe struct DanteWrapperConmonInterfaceInfoNative
+    public struct DanteWrapperConmonInterfaceInfoNative
     {
         /// <summary>
         /// With Pack = 1 this struct is three uints with no padding, 12 bytes in all.
@@ -1463,7 +1462,7 @@ internal static class NativeDanteApi
     }
 
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    public unsafe struct DanteWrapperConmonIfStatsLinkNative
+    public struct DanteWrapperConmonIfStatsLinkNative
     {
         /// <summary>
         /// This struct holds six uints, 24 bytes in all.
@@ -1557,7 +1556,7 @@ internal static class NativeDanteApi
     }
 
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    public unsafe struct DanteWrapperConmonNetworksNative
+    public struct DanteWrapperConmonNetworksNative
     {
         /// <summary>
         /// The packed size is 2 + 22 + 22 = 46 bytes. At most two networks can be carried.

@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
-using Dante.Core.Interop;
 
 namespace Dante.Core.Interop;
 /// <summary>

@@ -30,7 +30,7 @@ internal static class NativeStringDecoder
     /// </summary>
     public static unsafe string DecodeAnsi(byte* buffer, int bufferLength)
     {
-        if ((nuint)buffer == 0 || bufferLength <= 0)
+        if (buffer == null || bufferLength <= 0)
         {
             return string.Empty;
         }

@@ -101,8 +101,8 @@ internal sealed record ExternalSubscriptionSignal(
         signal = new ExternalSubscriptionSignal(
             change.DeviceName.Trim(),
             change.RxStatus,
-            (uint)change.ConnectionsActive,
-            (uint)change.ConnectionsAvailable,
+            change.ConnectionsActive,
+            change.ConnectionsAvailable,
             0,
             DateTimeOffset.UtcNow);
         // ObservedAtUtc is left out of HasEquivalentPayload. Two signals built from the same

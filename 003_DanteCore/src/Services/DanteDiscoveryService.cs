@@ -1,4 +1,3 @@
-using Dante.Core;
 using Dante.Core.Browsing;
 using Dante.Core.Interop;
 using System.Reactive.Linq;

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using Dante.Core.Browsing;
-using Dante.Core.Services;
 using Microsoft.Extensions.Logging;
 
 namespace Dante.Core.Services;

@@ -98,7 +98,7 @@ internal sealed class DeviceSubscriptionSnapshot
                     $"{subscription.SubscribedDeviceName ?? string.Empty}:" +
                     $"{subscription.SubscribedChannelName ?? string.Empty}:" +
                     $"{subscription.StatusText ?? string.Empty}:" +
-                    $"{(subscription.NoDataConfirmed != false ? 1 : 0)}")));
+                    $"{(subscription.NoDataConfirmed ? 1 : 0)}")));
     }
 
     private static RxChannelSubscriptionState Clone(RxChannelSubscriptionState subscription)

@@ -1,5 +1,3 @@
-using Dante.Core;
-
 namespace Dante.Core.Services;
 
 /// <summary>

@@ -70,7 +70,7 @@ public sealed record ConmonInterfaceStatus(
     internal static ConmonInterfaceInfo MarshalInfo(
         NativeDanteApi.DanteWrapperConmonInterfaceInfoNative raw) =>
         new ConmonInterfaceInfo(
-            raw.IpAddress == 0u ? string.Empty : new IPAddress((long)raw.IpAddress).ToString(),
+            raw.IpAddress == 0u ? string.Empty : new IPAddress(raw.IpAddress).ToString(),
             raw.LinkSpeed,
             raw.Flags);
 }
