@@ -11,11 +11,11 @@ namespace Dante.Core.Services
     /// </summary>
     public sealed class DeviceCatalog : IDeviceCatalog, IDisposable
     {
+        private readonly IDanteFacade _facade;
         /// <summary>
         /// Events can arrive on any facade thread, so every read and write of _names goes through
         /// this lock.
         /// </summary>
-        private readonly IDanteFacade _facade;
         private readonly object _gate = new();
         /// <summary>
         /// Names that differ only by case count as one device, and the set stays sorted for
