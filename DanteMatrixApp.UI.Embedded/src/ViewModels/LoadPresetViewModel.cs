@@ -146,8 +146,15 @@ public sealed partial class LoadPresetViewModel : ObservableObject, IDisposable
         }
 
         SetApplying(true);
-        var progress = new Progress<PresetApplyProgress>(report => StatusText = _loc.Format(
-            "LoadPreset_Applying", report.CurrentDeviceName ?? string.Empty, report.Phase, report.Completed, report.Total));
+        // A report posted to the UI thread may run after the apply has ended; it must not replace the final status.
+        var progress = new Progress<PresetApplyProgress>(report =>
+        {
+            if (_isApplying)
+            {
+                StatusText = _loc.Format(
+                    "LoadPreset_Applying", report.CurrentDeviceName ?? string.Empty, report.Phase, report.Completed, report.Total);
+            }
+        });
         try
         {
             PresetApplyResult result = await _presetService.ApplyAsync(
